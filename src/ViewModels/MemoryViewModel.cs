@@ -276,5 +276,3 @@ public sealed partial class MemoryViewModel : ObservableObject
     /// </summary>
     partial void OnIsWorkingChanged(bool value) => OnPropertyChanged(nameof(IsIdle));
 }
-
-public sealed record MemoryConsumer(string Name, string Amount, double Percent);

@@ -14,34 +14,6 @@ using Microsoft.UI.Xaml.Media;
 namespace Zenvorix.ViewModels;
 
 /// <summary>
-/// What one row of the checklist currently shows.
-/// </summary>
-public enum StepStatus
-{
-    Pending, Running, Done, Skipped, Failed,
-}
-
-/// <summary>
-/// Une étape de la liste de vérification du flux de désinstallation.
-/// </summary>
-public sealed partial class FlowStep(string title) : ObservableObject
-{
-    public string Title { get; } = title;
-
-    [ObservableProperty]
-    private StepStatus status = StepStatus.Pending;
-
-    [ObservableProperty]
-    private string detail = "";
-
-    public void Set(StepStatus value, string text)
-    {
-        Status = value;
-        Detail = text;
-    }
-}
-
-/// <summary>
 /// Le mode pas-à-pas : point de restauration, désinstalleur, analyse,
 /// puis suppression des restes choisis.
 /// </summary>

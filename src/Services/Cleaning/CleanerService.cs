@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using Zenvorix.Models;
-using Zenvorix.Native;
 
 namespace Zenvorix.Services.Cleaning;
 

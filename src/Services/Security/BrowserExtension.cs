@@ -1,5 +1,3 @@
-using Zenvorix.Services.Security.Models;
-
 namespace Zenvorix.Services.Security;
 
 /// <summary>

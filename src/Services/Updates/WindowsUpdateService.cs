@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using Zenvorix.Core;
 
 namespace Zenvorix.Services.Updates;
 
