@@ -221,6 +221,21 @@ public sealed partial class GpuMonitor
     [DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
     private static partial int NvmlGetTemperature(nint device, int sensor, out uint celsius);
 
+    /// <summary>Ouvre NVML et renvoie la carte 0 ; 0 quand NVML est absent ou échoue.</summary>
+    private static nint OpenNvml()
+    {
+        try
+        {
+            if (NvmlInit() != 0 || NvmlGetHandleByIndex(0, out nint device) != 0) return 0;
+            return device;
+        }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
+        {
+            AppLog.Info($"Carte graphique : NVML indisponible ({ex.Message}).");
+            return 0;
+        }
+    }
+
     private int? ReadTemperature()
     {
         if (_nvmlDevice == 0) return null;

@@ -202,7 +202,7 @@ public static class SystemInfoService
         var type = modules.Select(m => MemoryType(Num(m, "SMBIOSMemoryType"))).FirstOrDefault(t => t != null);
         // ConfiguredClockSpeed is preferred over the rated Speed, and the fastest module wins.
         // DefaultIfEmpty keeps Max from throwing when there are no modules.
-        var speed = modules.Select(m => Num(m, "ConfiguredClockSpeed") is var cs && cs > 0 ? cs : Num(m, "Speed")).DefaultIfEmpty(0).Max();
+        var speed = modules.Select(m => Num(m, "ConfiguredClockSpeed") is var cs && cs > 0 ? cs : Num(m, "Speed")).DefaultIfEmpty(0UL).Max();
 
         var summaryRows = new List<InfoRow>
         {

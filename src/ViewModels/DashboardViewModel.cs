@@ -173,7 +173,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     {
         // Called once per Start; the loading flag is only cleared after every summary field is
         // set.
-        var report = await SystemInfoService.GetReportAsync(includeHiddenDevices: false);
+        var report = await SystemInfoService.GetReportAsync();
         var summary = report.Summary;
         MachineName = summary.MachineName;
         OperatingSystem = summary.OperatingSystem;

@@ -33,7 +33,7 @@ public sealed partial class MaintenanceStepItem : ObservableObject
     public void Refresh(bool isCurrent)
     {
         var done = MaintenancePlan.DoneAt(Step);
-        State = done != null ? StepState.Done : isCurrent ? StepState.Current : StepState.Later;
+        State = done != null ? StepState.Done : isCurrent ? StepState.Current : StepState.Pending;
         StatusText = State switch
         {
             StepState.Current => MaintenancePlan.DoneActions(Step) is var a and > 0

@@ -22,7 +22,7 @@ public sealed partial class SystemPage : Page
     /// </summary>
     protected override async void OnNavigatedTo(NavigationEventArgs e) => await ViewModel.LoadAsync();
 
-    private async void Refresh_Click(object sender, RoutedEventArgs e) => await ViewModel.LoadAsync(force: true);
+    private async void Refresh_Click(object sender, RoutedEventArgs e) => await ViewModel.LoadAsync(refresh: true);
 
     private void Copy_Click(object sender, RoutedEventArgs e)
     {
