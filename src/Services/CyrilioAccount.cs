@@ -19,7 +19,10 @@ namespace Zenvorix.Services;
 /// </remarks>
 public static class CyrilioAccount
 {
-    private const string Api = "https://cyrilio.example/api";
+    /// <summary>Adresse du service de comptes ; <c>ZENVORIX_TEST_ACCOUNT_API</c> la remplace pour les essais.</summary>
+    private static string Api => Environment.GetEnvironmentVariable("ZENVORIX_TEST_ACCOUNT_API") is { Length: > 0 } test
+        ? test
+        : "https://cyrilio.example/api";
     public const string AccountPage = "https://cyrilio.example/compte/";
     public const string RegisterPage = AccountPage + "#inscription";
     public const string ForgotPage = AccountPage + "#oubli";

@@ -25,7 +25,10 @@ public static class SelfUpdate
         [JsonPropertyName("notes")] public string? Notes { get; set; }
     }
 
-    private const string Api = "https://updates.example/api";
+    /// <summary>Adresse du service de mise à jour ; <c>ZENVORIX_TEST_UPDATE_API</c> la remplace pour les essais.</summary>
+    private static string Api => Environment.GetEnvironmentVariable("ZENVORIX_TEST_UPDATE_API") is { Length: > 0 } test
+        ? test
+        : "https://updates.example/api";
     public const string SupportPage = "https://updates.example/zenvorix/#constellation";
 
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(10) };
