@@ -280,11 +280,11 @@ public partial class App : Application
         int monkey = Array.IndexOf(cli, "--selftest-monkey");
         if (monkey >= 0 && monkey + 1 < cli.Length)
         {
-            // A missing or non-numeric argument falls back to 300 taps and a time-based seed.
+            // A missing or non-numeric argument falls back to 300 seconds and a time-based seed.
             // Passing a seed makes a run repeatable.
-            int taps = monkey + 2 < cli.Length && int.TryParse(cli[monkey + 2], out int n) ? n : 300;
+            int seconds = monkey + 2 < cli.Length && int.TryParse(cli[monkey + 2], out int n) ? n : 300;
             int seed = monkey + 3 < cli.Length && int.TryParse(cli[monkey + 3], out int s) ? s : Environment.TickCount;
-            _ = MonkeyTest.RunAsync(this, cli[monkey + 1], taps, seed);
+            _ = MonkeyTest.RunAsync(this, cli[monkey + 1], seconds, seed);
             return;
         }
 

@@ -42,7 +42,7 @@ public static class Program
         LegacyMigration.Run();
 
         // Contexte de synchronisation du thread UI : les await reviennent sur le DispatcherQueue.
-        Application.Start(_ =>
+        Application.Start(start =>
         {
             // Built inside the start callback because the DispatcherQueue only exists on the UI
             // thread once the application has started.
