@@ -18,6 +18,9 @@ public sealed record ProcessSample(
     int Handles,
     int SessionId);
 
+/// <summary>Ce que l'image d'un processus dit de lui : chemin, description et éditeur (nuls si illisibles).</summary>
+public sealed record ProcessDetails(string? Path, string? Description, string? Company);
+
 /// <summary>Énumération unique des processus du noyau : une interrogation brute coûte moins cher
 /// qu'une passe de <see cref="Process"/> complète.</summary>
 public sealed class ProcessMonitor

@@ -98,7 +98,7 @@ public sealed partial class MemoryViewModel : ObservableObject
         get => Watch.Mode == MemoryWatchMode.Automatic;
         set
         {
-            var mode = value ? MemoryWatchMode.Automatic : MemoryWatchMode.Notify;
+            var mode = value ? MemoryWatchMode.Automatic : MemoryWatchMode.Propose;
             if (Watch.Mode == mode) return;
             Watch.Mode = mode;
             SaveWatch();

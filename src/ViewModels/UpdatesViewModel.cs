@@ -197,7 +197,7 @@ public sealed partial class UpdatesViewModel : ObservableObject
                 // The items are upgraded one after another, never in parallel.
                 // CancellationToken.None means this loop cannot be cancelled from here.
                 var result = await Task.Run(() => WingetService.UpgradeAsync(item.Update, status, CancellationToken.None));
-                item.State = result.Success ? UpdateItemState.Success : UpdateItemState.Failed;
+                item.State = result.Success ? UpdateItemState.Done : UpdateItemState.Failed;
                 item.StatusText = result.Message;
                 item.LogPath = result.LogPath;
                 if (result.FilesInUse)
@@ -339,7 +339,7 @@ public sealed partial class UpdatesViewModel : ObservableObject
         {
             var item = selected.FirstOrDefault(i => ReferenceEquals(i.Driver, result.Driver));
             if (item is null) continue;
-            item.State = result.Success ? UpdateItemState.Success : UpdateItemState.Failed;
+            item.State = result.Success ? UpdateItemState.Done : UpdateItemState.Failed;
             item.StatusText = result.Message;
         }
 

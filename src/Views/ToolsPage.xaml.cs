@@ -20,6 +20,17 @@ public sealed partial class ToolsPage : Page
     /// </summary>
     public ToolsViewModel ViewModel => ToolsViewModel.Shared;
 
+    protected override async void OnNavigatedTo(NavigationEventArgs e)
+    {
+        // Le plan de maintenance ouvre la page sur l'onglet « maintenance ».
+        if (e.Parameter is "maintenance")
+        {
+            Loaded += SelectMaintenanceTab;
+        }
+        // Disques, points de restauration et dernier test de mémoire ; active les boutons.
+        await ViewModel.LoadAsync();
+    }
+
     private void SelectMaintenanceTab(object sender, RoutedEventArgs e)
     {
         // Detaching first means this runs on the first Loaded only, so a later reload keeps

@@ -62,11 +62,11 @@ namespace Zenvorix.Views
                 XamlRoot = XamlRoot,
                 Title = count == 1
                     ? "Mettre à jour 1 logiciel ?"
-                    : Zenvorix.Services.Loc.F($"Mettre à jour {count} logiciels ?"),
+                    : Zenvorix.Loc.F($"Mettre à jour {count} logiciels ?"),
                 Content = new Microsoft.UI.Xaml.Controls.TextBlock
                 {
                     TextWrapping = Microsoft.UI.Xaml.TextWrapping.Wrap,
-                    Text = Zenvorix.Services.Loc.T("Les mises à jour sont installées une par une, en mode silencieux. Fermez les logiciels concernés avant de continuer. ") + Zenvorix.Services.Loc.T("Certains installeurs peuvent demander une autorisation administrateur."),
+                    Text = Zenvorix.Loc.T("Les mises à jour sont installées une par une, en mode silencieux. Fermez les logiciels concernés avant de continuer. ") + Zenvorix.Loc.T("Certains installeurs peuvent demander une autorisation administrateur."),
                 },
                 PrimaryButtonText = "Mettre à jour",
                 CloseButtonText = "Annuler",
@@ -92,11 +92,11 @@ namespace Zenvorix.Views
                 XamlRoot = XamlRoot,
                 Title = count == 1
                     ? "Installer 1 pilote ?"
-                    : Zenvorix.Services.Loc.F($"Installer {count} pilotes ?"),
+                    : Zenvorix.Loc.F($"Installer {count} pilotes ?"),
                 Content = new Microsoft.UI.Xaml.Controls.TextBlock
                 {
                     TextWrapping = Microsoft.UI.Xaml.TextWrapping.Wrap,
-                    Text = Zenvorix.Services.Loc.T("Les pilotes proviennent de Windows Update. Un redémarrage peut être nécessaire. ") + Zenvorix.Services.Loc.T("En cas de problème, Windows permet de revenir au pilote précédent (Gestionnaire de périphériques > Propriétés > Pilote > Restaurer)."),
+                    Text = Zenvorix.Loc.T("Les pilotes proviennent de Windows Update. Un redémarrage peut être nécessaire. ") + Zenvorix.Loc.T("En cas de problème, Windows permet de revenir au pilote précédent (Gestionnaire de périphériques > Propriétés > Pilote > Restaurer)."),
                 },
                 PrimaryButtonText = "Installer",
                 CloseButtonText = "Annuler",

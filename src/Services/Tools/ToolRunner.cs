@@ -14,7 +14,7 @@ public static partial class ToolRunner
     }
 
     public static async Task<ToolOutput> RunAsync(string file, string arguments,
-        IProgress<double>? percent, IProgress<string>? status, CancellationToken ct = default)
+        IProgress<double>? percent = null, IProgress<string>? status = null, CancellationToken ct = default)
     {
         var psi = new ProcessStartInfo(file, arguments)
         {

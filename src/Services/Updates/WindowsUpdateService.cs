@@ -73,4 +73,74 @@ public static class WindowsUpdateService
 
         return new UpdateScanResult(drivers, softwareCount);
     }
+
+    /// <summary>
+    /// Télécharge puis installe les pilotes un par un. Chaque résultat reprend l'objet
+    /// <see cref="DriverUpdate"/> reçu (la page retrouve ses lignes par référence) ; le booléen dit
+    /// si Windows demande un redémarrage.
+    /// </summary>
+    public static (IReadOnlyList<DriverInstallResult> Results, bool RebootRequired) Install(
+        IReadOnlyList<DriverUpdate> drivers, IProgress<(DriverUpdate Driver, string Status)>? progress)
+    {
+        TestSafety.Guard("WindowsUpdateService.Install");
+        var session = CreateSession();
+        var results = new List<DriverInstallResult>();
+        var reboot = false;
+
+        foreach (var driver in drivers)
+        {
+            try
+            {
+                dynamic update = driver.ComUpdate;
+                // Les pilotes ont rarement un contrat de licence, mais l'installation le refuse s'il n'est pas accepté.
+                if (!(bool)update.EulaAccepted) update.AcceptEula();
+                var collection = NewUpdateCollection();
+                collection.Add(update);
+
+                if (!(bool)update.IsDownloaded)
+                {
+                    progress?.Report((driver, "Téléchargement…"));
+                    var downloader = session.CreateUpdateDownloader();
+                    downloader.Updates = collection;
+                    int downloaded = (int)downloader.Download().ResultCode;
+                    if (downloaded is not (Succeeded or SucceededWithErrors))
+                    {
+                        results.Add(new DriverInstallResult(driver, false, "Le téléchargement a échoué. Réessayez plus tard."));
+                        continue;
+                    }
+                }
+
+                progress?.Report((driver, "Installation…"));
+                var installer = session.CreateUpdateInstaller();
+                installer.Updates = collection;
+                var outcome = installer.Install();
+                int code = (int)outcome.ResultCode;
+                bool needsReboot = (bool)outcome.RebootRequired;
+                reboot |= needsReboot;
+
+                results.Add(code is Succeeded or SucceededWithErrors
+                    ? new DriverInstallResult(driver, true, needsReboot ? "Installé : redémarrage nécessaire." : "Installé.")
+                    : new DriverInstallResult(driver, false, Loc.F($"Windows Update n'a pas pu installer ce pilote (code 0x{(int)outcome.HResult:X8}).")));
+            }
+            // Accès refusé, ou WU_E_PER_MACHINE_UPDATE_ACCESS_DENIED : il faut les droits administrateur.
+            catch (COMException ex) when (ex.HResult is unchecked((int)0x80070005) or unchecked((int)0x80240044))
+            {
+                results.Add(new DriverInstallResult(driver, false, "Droits administrateur requis : relancez Zenvorix en administrateur."));
+            }
+            catch (Exception ex) when (ex is COMException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException or InvalidCastException)
+            {
+                AppLog.Error($"Installation du pilote « {driver.Title} »", ex);
+                results.Add(new DriverInstallResult(driver, false, ex.Message));
+            }
+        }
+
+        return (results, reboot);
+    }
+
+    private static dynamic NewUpdateCollection()
+    {
+        var type = Type.GetTypeFromProgID("Microsoft.Update.UpdateColl")
+            ?? throw new InvalidOperationException("Windows Update n'est pas disponible sur ce PC.");
+        return Activator.CreateInstance(type)!;
+    }
 }
