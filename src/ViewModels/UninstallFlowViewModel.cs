@@ -211,7 +211,7 @@ public sealed partial class UninstallFlowViewModel : ObservableObject
         var result = await Task.Run(() => RestorePointService.Create(
             Loc.F($"Zenvorix — avant désinstallation de {Program.Name}"), 1));
 
-        if (result is RestorePointResult.Created or RestorePointResult.AlreadyRecent)
+        if (result is RestorePointResult.Created or RestorePointResult.Requested)
         {
             RestoreStep.Set(StepStatus.Done, "Créé");
             return true;

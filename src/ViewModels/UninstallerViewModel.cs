@@ -75,11 +75,14 @@ public sealed partial class UninstallerViewModel : ObservableObject
         }
 
         // Missing sizes sort as -1 and missing dates as MinValue, so unknown values fall to the
-        // bottom of descending lists.
+        // bottom of descending lists. Les éditeurs inconnus passent eux aussi en fin de liste.
         view = SortIndex switch
         {
             1 => view.OrderByDescending(p => p.Program.SizeBytes ?? -1),
             2 => view.OrderByDescending(p => p.Program.InstallDate ?? DateTime.MinValue),
+            3 => view.OrderBy(p => p.Program.Publisher is null)
+                     .ThenBy(p => p.Publisher, StringComparer.CurrentCultureIgnoreCase)
+                     .ThenBy(p => p.Name, StringComparer.CurrentCultureIgnoreCase),
             _ => view.OrderBy(p => p.Name, StringComparer.CurrentCultureIgnoreCase),
         };
 

@@ -7,7 +7,7 @@ namespace Zenvorix.Services.Uninstall;
 public static class LeftoverRemover
 {
     public static RemovalReport Remove(string programName, IReadOnlyList<Leftover> items,
-                                       IProgress<int>? progress)
+                                       IProgress<int>? progress = null)
     {
         TestSafety.Guard("LeftoverRemover.Remove");
         var safeName        = new string(programName.Where(c => !Path.GetInvalidFileNameChars().Contains(c)).ToArray()).Trim();

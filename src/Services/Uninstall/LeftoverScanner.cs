@@ -561,7 +561,7 @@ public static partial class LeftoverScanner
             candidates.Add(Path.GetDirectoryName(startPath));
 
         var uninstaller = program.UninstallString is { } uninstall
-            ? CommandLine.Split(uninstall).File
+            ? CommandLine.Split(uninstall).exe
             : null;
         // A bare file name, such as an uninstaller found through PATH, gives no folder and is
         // ignored.

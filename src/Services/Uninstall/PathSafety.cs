@@ -163,7 +163,7 @@ public static class PathSafety
     // Class keys that belong to the system and are never deleted.
     private static readonly HashSet<string> ProtectedClassNames = new(StringComparer.OrdinalIgnoreCase)
     {
-        "*", "Directory", "Folder", "Drive", "AllFilesSystemObjects", "exefile", "dllfile", "lnkfile",
+        "*", "Directory", "Folder", "Drive", "AllFilesystemObjects", "exefile", "dllfile", "lnkfile",
         "batfile", "cmdfile", "comfile", "piffile", "scrfile", "regfile", "inffile", "inifile", "txtfile",
         "htmlfile", "sysfile", "http", "https", "ftp", "file", "mailto", "unknown", "CLSID", "Interface",
         "TypeLib", "AppID", "Applications", "SystemFileAssociations", "Local Settings", "Extensions",

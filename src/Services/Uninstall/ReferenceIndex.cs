@@ -581,10 +581,27 @@ public sealed class ReferenceIndex
     /// <summary>Extracts the program path from a registry value, stopping at
     /// the first argument of a command line. Only drive-rooted paths count,
     /// with any NT <c>\??\</c> prefix removed.</summary>
-    public static string? PathOf(string? raw, bool commandLine)
+    /// <param name="expandDriverSyntax">La valeur est l'ImagePath d'un service : une ligne de
+    /// commande, ou le chemin sans arguments d'un pilote (<c>\SystemRoot\…</c>,
+    /// <c>system32\drivers\…</c>, <c>\??\C:\…</c>).</param>
+    public static string? PathOf(string? raw, bool commandLine = false, bool expandDriverSyntax = false)
     {
         // A null, empty or whitespace value yields null instead of a path.
         if (string.IsNullOrWhiteSpace(raw)) return null;
+
+        if (expandDriverSyntax)
+        {
+            // Syntaxe des pilotes : un chemin NT entier, jamais coupé à un espace.
+            var driver = raw.Trim();
+            if (driver.StartsWith(@"\SystemRoot\", StringComparison.OrdinalIgnoreCase))
+                return PathOf(WindowsDir + driver[@"\SystemRoot\".Length..]);
+            if (driver.StartsWith(@"system32\", StringComparison.OrdinalIgnoreCase))
+                return PathOf(WindowsDir + driver);
+            if (driver.StartsWith(@"\??\", StringComparison.Ordinal))
+                return PathOf(driver);
+            // Sinon, l'ImagePath d'un service est une ligne de commande.
+            commandLine = true;
+        }
 
         // Plain paths may hold environment variables; command lines are split
         // first so that their arguments are left out.

@@ -12,3 +12,6 @@ public sealed record RemovalReport(
     public int Succeeded => Outcomes.Count(o => o.Success);
     public int Failed => Outcomes.Count(o => !o.Success);
 }
+
+/// <summary>Résultat de la suppression d'un reste : l'élément lui-même, et l'erreur en cas d'échec.</summary>
+public sealed record RemovalOutcome(Leftover Item, bool Success, string? Error);

@@ -102,9 +102,8 @@ public static class RestorePointService
             AppLog.Info($"Point de restauration demandé (code {code}), pas encore visible après 45 s.");
             // Reached when the call reported success but the sequence number never rose within 45
             // s, or when it returned non-zero while protection still reads as on. A zero code is
-            // still reported as Created here, so callers cannot tell an unconfirmed point from a
-            // confirmed one.
-            return code == 0 ? RestorePointResult.Created : RestorePointResult.Failed;
+            // reported as Requested: Windows accepted the point but it is not confirmed yet.
+            return code == 0 ? RestorePointResult.Requested : RestorePointResult.Failed;
         }
         catch (COMException ex) when (ex.HResult == ERROR_ACCESS_DISABLED_BY_POLICY)
         {

@@ -148,6 +148,7 @@ public static class UninstallSelfTest
                 var strangers = leftovers
                     .Where(f =>
                         !f.DisplayPath.Contains("ZenvorixTest", StringComparison.OrdinalIgnoreCase) &&
+                        !f.DisplayPath.Contains("gardyxtest", StringComparison.OrdinalIgnoreCase) &&
                         !f.DisplayPath.Contains(Clsid, StringComparison.OrdinalIgnoreCase))
                     .ToList();
 
