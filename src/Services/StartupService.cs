@@ -127,18 +127,7 @@ public static partial class StartupService
         if (entry.StoreTaskKey is { } storeTaskKey)
             return SetStoreTaskEnabled(storeTaskKey, enabled);
 
-        // The StartupApproved value is always 12 bytes. Byte 0 holds the state, 0x02 for on and
-        // 0x03 for off. Bytes 1 to 3 stay zero.
-        var buffer = new byte[12];
-        buffer[0] = enabled ? (byte)0x02 : (byte)0x03;
-        // Only a disabled value carries a timestamp. Enabling leaves bytes 4 to 11 at zero.
-        if (!enabled)
-        {
-            var filetime = DateTime.UtcNow.ToFileTimeUtc();
-            // The UTC FILETIME of the moment of disabling fills bytes 4 to 11, in little-endian
-            // order on x86 and ARM Windows.
-            BitConverter.GetBytes(filetime).CopyTo(buffer, 4);
-        }
+        var buffer = ApprovedBytes(enabled);
 
         try
         {
@@ -160,6 +149,25 @@ public static partial class StartupService
         {
             return StartupChangeResult.Failed;
         }
+    }
+
+    /// <summary>Valeur StartupApproved écrite pour un état.</summary>
+    internal static byte[] ApprovedBytes(bool enabled)
+    {
+        // The StartupApproved value is always 12 bytes. Byte 0 holds the state, 0x02 for on and
+        // 0x03 for off. Bytes 1 to 3 stay zero.
+        var buffer = new byte[12];
+        buffer[0] = enabled ? (byte)0x02 : (byte)0x03;
+        // Only a disabled value carries a timestamp. Enabling leaves bytes 4 to 11 at zero.
+        if (!enabled)
+        {
+            var filetime = DateTime.UtcNow.ToFileTimeUtc();
+            // The UTC FILETIME of the moment of disabling fills bytes 4 to 11, in little-endian
+            // order on x86 and ARM Windows.
+            BitConverter.GetBytes(filetime).CopyTo(buffer, 4);
+        }
+
+        return buffer;
     }
 
     private static void ReadScheduledTasks(List<StartupEntry> entries)
@@ -185,6 +193,58 @@ public static partial class StartupService
                 TaskPath = task.Path,
                 IconPath = task.Executable
             });
+        }
+    }
+
+    /// <summary>
+    /// Tâches de démarrage des applications du Store : sous StoreTasksKey, une sous-clé par
+    /// famille de paquets, puis une par tâche portant la valeur State.
+    /// </summary>
+    private static void ReadStoreApps(List<StartupEntry> entries)
+    {
+        try
+        {
+            using var root = Registry.CurrentUser.OpenSubKey(StoreTasksKey);
+            if (root is null)
+                return;
+
+            var packages = StorePackageNames();
+            foreach (var family in root.GetSubKeyNames())
+            {
+                using var familyKey = root.OpenSubKey(family);
+                if (familyKey is null)
+                    continue;
+
+                foreach (var task in familyKey.GetSubKeyNames())
+                {
+                    using var taskKey = familyKey.OpenSubKey(task);
+                    // Seules les tâches de démarrage portent State ; les autres sous-clés sont
+                    // des données de l'application.
+                    if (taskKey?.GetValue("State") is not int state)
+                        continue;
+
+                    // Paquet introuvable : son nom de famille, sans le suffixe de l'éditeur.
+                    var known = packages.TryGetValue(family, out var package);
+                    entries.Add(new StartupEntry(
+                        known ? package.Name : family.Split('_')[0],
+                        $@"{family}\{task}",
+                        known ? package.Publisher : null,
+                        "Application du Store",
+                        StartupScope.CurrentUser,
+                        state is StoreEnabled or StoreEnabledByPolicy,
+                        default,
+                        "",
+                        "")
+                    {
+                        // Relatif à HKEY_CURRENT_USER, comme l'ouvre SetStoreTaskEnabled.
+                        StoreTaskKey = $@"{StoreTasksKey}\{family}\{task}",
+                        IconPath = known ? package.Logo : null
+                    });
+                }
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or SecurityException)
+        {
         }
     }
 
@@ -370,11 +430,7 @@ public static partial class StartupService
         {
             using var baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64);
             using var key = baseKey.OpenSubKey(subKey);
-            if (key?.GetValue(valueName) is not byte[] value || value.Length == 0)
-                return true;
-            // Only the low bit of the first byte is tested, so 0x02 reads as on and 0x03 as off.
-            // Any odd first byte counts as off and any even one as on.
-            return (value[0] & 0x01) == 0;
+            return IsApprovedValue(key?.GetValue(valueName) as byte[]);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or SecurityException)
         {
@@ -384,7 +440,17 @@ public static partial class StartupService
         }
     }
 
-    private static string? ExtractExecutable(string command)
+    /// <summary>Lecture d'une valeur StartupApproved : absente ou vide, l'entrée reste active.</summary>
+    internal static bool IsApprovedValue(byte[]? value)
+    {
+        if (value is null || value.Length == 0)
+            return true;
+        // Only the low bit of the first byte is tested, so 0x02 reads as on and 0x03 as off.
+        // Any odd first byte counts as off and any even one as on.
+        return (value[0] & 0x01) == 0;
+    }
+
+    internal static string? ExtractExecutable(string command)
     {
         // Variables are expanded before the path is extracted, so `%ProgramFiles%\x.exe` can be
         // checked on disk.

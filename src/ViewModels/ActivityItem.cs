@@ -38,5 +38,5 @@ public sealed class ActivityItem
     public bool HasPeers => _activity.InternetPeers.Count > 0;
 
     /// <summary>Pas signé : presque jamais bloquer s'il est connu, mais ça appelle à la vigilance.</summary>
-    public bool IsUnsigned => _activity.Signature is SignatureState.Missing or SignatureState.Revoked;
+    public bool IsUnsigned => _activity.Signature is SignatureState.Unsigned or SignatureState.Invalid;
 }

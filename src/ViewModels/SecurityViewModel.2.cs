@@ -149,6 +149,9 @@ public sealed partial class SecurityViewModel : ObservableObject
         OnPropertyChanged(nameof(IsDefenderUnavailable));
     }
 
+    /// <summary>Chargement à l'ouverture de la page : l'état de la protection est relu à chaque visite.</summary>
+    public Task InitializeAsync() => RefreshAsync();
+
     /// <summary>Relit l'état complet de la protection.</summary>
     public async Task RefreshAsync()
     {
@@ -616,7 +619,7 @@ public sealed partial class SecurityViewModel : ObservableObject
             var connected = activity.Count(a => a.InternetPeers.Count > 0);
             // Only programs with at least one Internet peer count, and a suspect one is also
             // included in the connected count.
-            var suspect = activity.Count(a => a.InternetPeers.Count > 0 && a.Signature is SignatureState.Unsigned or SignatureState.Tampered);
+            var suspect = activity.Count(a => a.InternetPeers.Count > 0 && a.Signature is SignatureState.Unsigned or SignatureState.Invalid);
             ConnectionsSummary = Loc.F($"{connected} programme(s) connecté(s) à Internet")
                 + (suspect > 0 ? Loc.F($" · dont {suspect} non signé(s)") : "")
                 + Loc.T(" · actualisé toutes les 3 secondes");

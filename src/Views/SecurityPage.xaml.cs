@@ -23,6 +23,10 @@ public sealed partial class SecurityPage : Page
     protected override async void OnNavigatedTo(NavigationEventArgs e)
     {
         base.OnNavigatedTo(e);
+        if (e.Parameter is string target && target == "scan")
+        {
+            Loaded += SelectScanTab;
+        }
         // Bindings.Update runs before the await so the shared ViewModel's current state shows at
         // once. It also restarts tracking after StopTracking on the previous exit.
         Bindings.Update();

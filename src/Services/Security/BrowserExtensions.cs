@@ -120,7 +120,7 @@ public static class BrowserExtensions
                     .ToList();
     }
 
-    private static IEnumerable<BrowserExtension> ReadChromiumProfile(
+    internal static IEnumerable<BrowserExtension> ReadChromiumProfile(
         string browser, string profile, string? profileName, string exe, string scheme)
     {
         string folder = Path.Combine(profile, "Extensions");
@@ -239,7 +239,7 @@ public static class BrowserExtensions
         return key;
     }
 
-    private static IEnumerable<BrowserExtension> ReadGeckoProfile(string browser, string profile, string exe)
+    internal static IEnumerable<BrowserExtension> ReadGeckoProfile(string browser, string profile, string exe)
     {
         if (ReadJson(Path.Combine(profile, "extensions.json"))?["addons"] is not JsonArray addons)
             return [];

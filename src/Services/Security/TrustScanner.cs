@@ -26,7 +26,7 @@ public static partial class TrustScanner
     [GeneratedRegex(@"-e(nc|ncodedcommand)?\s+[A-Za-z0-9+/=]{20,}", RegexOptions.IgnoreCase)]
     private static partial Regex EncodedPowerShell();
 
-    public static TrustReport Scan(IProgress<string>? progress, CancellationToken ct)
+    public static TrustReport Scan(IProgress<string>? progress = null, CancellationToken ct = default)
     {
         var entries = new List<Entry>();
 
@@ -52,7 +52,7 @@ public static partial class TrustScanner
 
             // Registry entries are targeted by their approved-value name, hive and view. File
             // entries are targeted by the command, which is the file path.
-            var target = entry.SourceKey is { } sourceKey
+            var target = entry.SourceKey is { Length: > 0 } sourceKey
                 ? new FindingTarget(TargetKind.StartupValue, entry.ApprovedValueName, entry.SourceHive, entry.SourceView, sourceKey)
                 : new FindingTarget(TargetKind.StartupFile, entry.Command, default, RegistryView.Default, null);
             entries.Add(new Entry("Démarrage", entry.Name, path, entry.Command, target));
@@ -62,12 +62,12 @@ public static partial class TrustScanner
         entries.AddRange(Services());
 
         progress?.Report("Tâches planifiées…");
-        foreach (var (taskName, taskPath, commands) in Uninstall.ScheduledTasks.Enumerate())
+        foreach (var (taskPath, taskName, commands) in Uninstall.ScheduledTasks.Enumerate())
         {
             foreach (var command in commands)
             {
                 entries.Add(new Entry("Tâche planifiée", taskName, ExePath(command), command,
-                    new FindingTarget(TargetKind.ScheduledTask, taskName, default, RegistryView.Default, null)));
+                    new FindingTarget(TargetKind.ScheduledTask, taskPath, default, RegistryView.Default, null)));
             }
         }
 
@@ -134,8 +134,8 @@ public static partial class TrustScanner
             var stateKey = signature.State == SignatureState.Missing ? $"{entry.Source}|{entry.Name}|{path}" : path;
             // A missing file is keyed by source, name and path, so each orphaned entry gets its
             // own cleanup finding. Any other state is keyed by path alone, so a file started by
-            // several entries is reported once. Trusted files are never reported.
-            if (signature.State == SignatureState.Trusted || !reported.Add(stateKey))
+            // several entries is reported once. Signed files are never reported.
+            if (signature.State == SignatureState.Signed || !reported.Add(stateKey))
             {
                 continue;
             }
