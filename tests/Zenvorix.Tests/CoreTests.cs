@@ -91,8 +91,8 @@ public class LocTests
     {
         Assert.True(Loc.IsEnglish);
         Assert.Equal("Scan", Loc.T("Analyser"));
-        int count = 12;
-        Assert.Equal("12 files deleted", Loc.F($"{count} fichiers supprimés"));
+        int a = 3, b = 5;
+        Assert.Equal("3 of 5", Loc.F($"{a} sur {b}"));
     }
 
     [Fact]
@@ -101,7 +101,16 @@ public class LocTests
         Assert.Equal("Texte sans traduction", Loc.T("Texte sans traduction"));
         int a = 3, b = 5;
         Assert.Equal("Il reste 3 minutes", Loc.F($"Il reste {a} minutes"));
-        // Le gabarit anglais cite {2} avec deux arguments : repli sur le français.
-        Assert.Equal("3 sur 5", Loc.F($"{a} sur {b}"));
+        // La vraie table n'a pas de gabarit défectueux : on en glisse un qui cite {2} avec deux arguments.
+        var table = (Dictionary<string, string>)typeof(Loc).GetField("En", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        table["{0} à {1} (essai)"] = "{2} to {0}";
+        try
+        {
+            Assert.Equal("3 à 5 (essai)", Loc.F($"{a} à {b} (essai)"));
+        }
+        finally
+        {
+            table.Remove("{0} à {1} (essai)");
+        }
     }
 }
