@@ -100,12 +100,12 @@ public class MaintenancePlanTests
     }
 
     [Theory]
-    [InlineData(-1, -1, false, StepState.Pending, "Étape 3")]
+    [InlineData(-1, -1, false, StepState.Pending, "Step 3")]
     [InlineData(-1, -1, true, StepState.Current, "À faire maintenant")]
-    [InlineData(0, -1, true, StepState.Current, "En cours · 1 sur 2")]
+    [InlineData(0, -1, true, StepState.Current, "In progress · 1 of 2")]
     [InlineData(0, 0, true, StepState.Done, "Fait aujourd'hui")]
     [InlineData(1, 0, false, StepState.Done, "Fait hier")]
-    [InlineData(5, 1, false, StepState.Done, "Fait il y a 5 jours")]
+    [InlineData(5, 1, false, StepState.Done, "Done 5 days ago")]
     public void A_step_item_shows_its_state(int filesDaysAgo, int registryDaysAgo, bool isCurrent, StepState state, string text)
     {
         if (filesDaysAgo >= 0) Done["clean-files"] = DateTime.Now.AddDays(-filesDaysAgo);
@@ -133,7 +133,7 @@ public class SystemReportTests
 
         var lines = SystemInfoService.ToText(report).Split(Environment.NewLine);
 
-        Assert.StartsWith("Rapport système Zenvorix — ", lines[0]);
+        Assert.StartsWith("Zenvorix system report — ", lines[0]);
         Assert.Equal(
             ["", "== Processeur ==", "Modèle : Ryzen 5", "", "== Stockage ==", "-- Volumes", "C: : 10 GB", "D: : 2 GB", ""],
             lines[1..]);
