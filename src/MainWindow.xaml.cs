@@ -195,9 +195,10 @@ public sealed partial class MainWindow : Window
         {
             if (await SelfUpdate.UpdateAtStartupAsync(PreviewUpdateScreen)) return true;
         }
-        catch (TestSafetyException)
+        catch (Exception ex)
         {
-            // Verrou des tests : l'installation est refusée, la fenêtre reste ouverte.
+            // Verrou des tests ou échec imprévu : l'échec est noté, la fenêtre reste utilisable.
+            AppLog.Error("Mise à jour au démarrage", ex);
         }
         UpdateScreen.Visibility = Visibility.Collapsed;
         return false;

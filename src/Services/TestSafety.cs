@@ -26,7 +26,7 @@ public static class TestSafety
 
 /// <summary>Action destructive arrêtée par le verrou des tests.</summary>
 public sealed class TestSafetyException(string action)
-    : InvalidOperationException($"Action bloquée par le verrou de test : {action}")
+    : Exception($"Action bloquée par le verrou de test : {action}")
 {
     public string Action { get; } = action;
 }
