@@ -60,6 +60,8 @@ public sealed partial class MainWindow : Window
         }
 
         UiTranslator.Attach(this);
+        // Le traducteur de l'interface ne connaît pas PasswordBox : son en-tête est traduit ici.
+        PasswordInput.Header = Loc.T("Mot de passe");
         _tray = TrayIcon.TryCreate(BringToFront, Quit);
         AppWindow.Closing += OnClosing;
         Closed += OnClosed;
