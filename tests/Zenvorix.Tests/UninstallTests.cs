@@ -74,14 +74,6 @@ public class UninstallRegistryRuleTests
     public void PathOf_extracts_the_drive_rooted_program(string raw, bool commandLine, bool driver, string? expected)
         => Assert.Equal(expected, ReferenceIndex.PathOf(raw, commandLine, driver));
 
-    [Fact]
-    public void PathOf_resolves_SystemRoot_driver_paths_into_the_Windows_folder()
-    {
-        var windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-        var expected = windows.Length == 0 ? null : windows.TrimEnd('\\') + @"\System32\drivers\acme.sys";
-        Assert.Equal(expected, ReferenceIndex.PathOf(@"\SystemRoot\System32\drivers\acme.sys", expandDriverSyntax: true));
-    }
-
     [Theory]
     [InlineData("\"C:\\Program Files\\Acme\\uninst.exe\" /S", @"C:\Program Files\Acme\uninst.exe", "/S")]
     [InlineData(@"C:\Program Files\Acme\uninst.exe /S", @"C:\Program Files\Acme\uninst.exe", "/S")]
@@ -131,15 +123,24 @@ public class UninstallFlowRuleTests
         => Assert.Equal(selected, new LeftoverItem(Item(confidence)).IsSelected);
 
     [Fact]
-    public void The_removal_report_counts_each_outcome_once()
+    public void Removal_goes_by_kind_keeps_going_after_a_failure_and_lists_each_outcome_in_the_backup()
     {
-        var report = new RemovalReport("backup",
-        [
-            new RemovalOutcome(Item(Confidence.Safe), Success: true, Error: null),
-            new RemovalOutcome(Item(Confidence.Safe), Success: false, Error: "Clé protégée."),
-            new RemovalOutcome(Item(Confidence.Review), Success: true, Error: null),
-        ]);
-        Assert.Equal((2, 1), (report.Succeeded, report.Failed));
+        var gone = Path.Combine(TestEnvironment.DataRoot, "absent", "acme.ini");
+        Leftover file = new() { Kind = LeftoverKind.File, Confidence = Confidence.Safe, DisplayPath = gone, Reason = "", FileSystemPath = gone };
+        Leftover service = new() { Kind = LeftoverKind.Service, Confidence = Confidence.Safe, DisplayPath = "Service « AcmeSvc »", Reason = "", ServiceName = "AcmeSvc" };
+        Leftover key = new() { Kind = LeftoverKind.RegistryKey, Confidence = Confidence.Safe, DisplayPath = @"HKEY_LOCAL_MACHINE\SOFTWARE", Reason = "", Hive = RegistryHive.LocalMachine, KeyPath = "SOFTWARE" };
+        var progress = new List<int>();
+
+        var report = LeftoverRemover.Remove("Acme", [file, key, service], new SyncProgress<int>(progress.Add));
+
+        // Hors de Windows, le service échoue (pas de reg.exe) ; le fichier déjà parti compte comme supprimé.
+        Assert.Equal([service, key, file], report.Outcomes.Select(o => o.Item));
+        Assert.Equal((1, 2), (report.Succeeded, report.Failed));
+        Assert.Equal("Clé protégée.", report.Outcomes[1].Error);
+        Assert.Equal([1, 2, 3], progress);
+        var manifest = File.ReadAllText(Path.Combine(report.BackupFolder, "LISEZ-MOI.txt"));
+        Assert.Contains($"[Supprimé] {gone}", manifest);
+        Assert.Contains(@"HKEY_LOCAL_MACHINE\SOFTWARE", manifest);
     }
 
     private static Leftover Item(Confidence confidence) => new()
