@@ -90,7 +90,7 @@ public static class SecurityService
 
     /// <summary>Les points de contrôle de Windows, du plus important au moins important.</summary>
     public static IReadOnlyList<SecurityCheck> GetChecks(IReadOnlyList<AntivirusProduct> antivirus)
-        => [AntivirusCheck(antivirus), FirewallCheck(), UacCheck(), SmartScreenCheck()];
+        => [AntivirusCheck(antivirus), FirewallCheck(), UacCheck()];
 
     private static SecurityCheck AntivirusCheck(IReadOnlyList<AntivirusProduct> antivirus)
     {
@@ -157,29 +157,6 @@ public static class SecurityService
                 "Réglé au minimum : les programmes obtiennent les droits administrateur sans vous le demander.", CheckLevel.Warning, CheckFix.EnableUac)
             : new SecurityCheck(title,
                 "Actif : Windows demande votre accord avant qu'un programme modifie le système.", CheckLevel.Good);
-    }
-
-    private static SecurityCheck SmartScreenCheck()
-    {
-        string? setting = null;
-        try
-        {
-            using var explorer = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer");
-            setting = explorer?.GetValue("SmartScreenEnabled") as string;
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or SecurityException)
-        {
-        }
-
-        // La stratégie de groupe l'emporte ; sinon « Off » est le seul réglage qui le coupe.
-        var off = ReadDword(@"SOFTWARE\Policies\Microsoft\Windows\System", "EnableSmartScreen") is { } policy
-            ? policy == 0
-            : string.Equals(setting, "Off", StringComparison.OrdinalIgnoreCase);
-        return off
-            ? new SecurityCheck("SmartScreen",
-                "Désactivé : Windows ne vous avertit plus avant d'ouvrir un programme inconnu téléchargé.", CheckLevel.Warning)
-            : new SecurityCheck("SmartScreen",
-                "Actif : les programmes téléchargés inconnus sont vérifiés avant leur ouverture.", CheckLevel.Good);
     }
 
     /// <summary>Menaces détectées par Microsoft Defender, les plus récentes d'abord.</summary>
