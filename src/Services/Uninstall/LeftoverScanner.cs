@@ -1041,18 +1041,11 @@ public static partial class LeftoverScanner
     private static bool AddValue(Context ctx, RegistryHive hive, RegistryView view, string keyPath,
         string valueName, Confidence confidence, string reason)
     {
-        // On the 32-bit view of the machine, SOFTWARE is shown through WOW6432Node, as AddKey
-        // does.
-        var displayPath = view == RegistryView.Registry32 && hive == RegistryHive.LocalMachine &&
-                          keyPath.StartsWith(@"SOFTWARE\", StringComparison.OrdinalIgnoreCase)
-            ? @"SOFTWARE\WOW6432Node\" + keyPath[@"SOFTWARE\".Length..]
-            : keyPath;
-
         ctx.Results.Add(new Leftover
         {
             Kind = LeftoverKind.RegistryValue,
             Confidence = confidence,
-            DisplayPath = $@"{HiveName(hive)}\{displayPath} → {valueName}",
+            DisplayPath = $"{DisplayKey(hive, view, keyPath)} → {valueName}",
             Reason = reason,
             Hive = hive,
             View = view,
@@ -1123,18 +1116,11 @@ public static partial class LeftoverScanner
             (confidence, reason) = ctx.NameMatch(matchedName, confidence, reason);
         }
 
-        // Le « WOW6432Node » est transparent pour un 64 bits, on l'affiche donc tel
-        // que regedit le montre en mode 32 bits.
-        var displayPath = view == RegistryView.Registry32 && hive == RegistryHive.LocalMachine &&
-                          keyPath.StartsWith(@"SOFTWARE\", StringComparison.OrdinalIgnoreCase)
-            ? @"SOFTWARE\WOW6432Node\" + keyPath[@"SOFTWARE\".Length..]
-            : keyPath;
-
         ctx.Results.Add(new Leftover
         {
             Kind = LeftoverKind.RegistryKey,
             Confidence = confidence,
-            DisplayPath = $@"{HiveName(hive)}\{displayPath}",
+            DisplayPath = DisplayKey(hive, view, keyPath),
             Reason = reason,
             Hive = hive,
             View = view,
@@ -1223,6 +1209,19 @@ public static partial class LeftoverScanner
         RegistryHive.LocalMachine => "HKEY_LOCAL_MACHINE",
         _ => hive.ToString()
     };
+
+    /// <summary>
+    /// La clé telle que regedit la montre : le « WOW6432Node » est transparent pour un 64 bits,
+    /// la vue 32 bits de la machine s'affiche donc sous SOFTWARE\WOW6432Node.
+    /// </summary>
+    internal static string DisplayKey(RegistryHive hive, RegistryView view, string keyPath)
+    {
+        var displayPath = view == RegistryView.Registry32 && hive == RegistryHive.LocalMachine &&
+                          keyPath.StartsWith(@"SOFTWARE\", StringComparison.OrdinalIgnoreCase)
+            ? @"SOFTWARE\WOW6432Node\" + keyPath[@"SOFTWARE\".Length..]
+            : keyPath;
+        return $@"{HiveName(hive)}\{displayPath}";
+    }
 
     private static RegistryKey? Open(RegistryHive hive, RegistryView view, string path)
     {

@@ -108,17 +108,11 @@ public static class RegistryLeftoverScanner
         if (kind == LeftoverKind.RegistryKey && !PathSafety.IsDeletableRegistryKey(hive, keyPath))
             return false;
 
-        // Comme regedit, la vue 32 bits de la machine s'affiche sous WOW6432Node.
-        var displayPath = view == RegistryView.Registry32 && hive == RegistryHive.LocalMachine &&
-                          keyPath.StartsWith(@"SOFTWARE\", StringComparison.OrdinalIgnoreCase)
-            ? @"SOFTWARE\WOW6432Node\" + keyPath[@"SOFTWARE\".Length..]
-            : keyPath;
-
         results.Add(new Leftover
         {
             Kind = kind,
             Confidence = confidence,
-            DisplayPath = $@"{LeftoverScanner.HiveName(hive)}\{displayPath}" + (valueName is null ? "" : " → " + valueName),
+            DisplayPath = LeftoverScanner.DisplayKey(hive, view, keyPath) + (valueName is null ? "" : " → " + valueName),
             Reason = reason,
             Hive = hive,
             View = view,
