@@ -336,13 +336,13 @@ public static class SystemInfoService
     {
         // MSFT_PhysicalDisk covers internal and USB-attached drives with real health data;
         // Storage Spaces and virtual disks are filtered out.
-        const int BusTypeSpaces = 14, BusTypeVirtual = 15;
+        const int BusTypeVirtual = 14, BusTypeFileBackedVirtual = 15, BusTypeSpaces = 16;
 
         // Storage Spaces, virtual disks and zero-size entries are dropped. DeviceId is sorted
         // numerically through Num, so "10" comes after "2", and a non-numeric id sorts as 0.
         var disks = Query("SELECT DeviceId, FriendlyName, MediaType, BusType, Size, HealthStatus FROM MSFT_PhysicalDisk",
                 "root\\Microsoft\\Windows\\Storage")
-            .Where(d => Num(d, "BusType") is not (BusTypeSpaces or BusTypeVirtual) && Num(d, "Size") != 0)
+            .Where(d => Num(d, "BusType") is not (BusTypeVirtual or BusTypeFileBackedVirtual or BusTypeSpaces) && Num(d, "Size") != 0)
             .OrderBy(d => Num(d, "DeviceId"))
             .ToList();
 

@@ -160,9 +160,10 @@ public sealed partial class CleanerViewModel : ObservableObject
                 catch (Exception ex)
                 {
                     AppLog.Error($"Analyse « {item.Name} »", ex);
-                    // A failed scan counts as empty rather than missing, so the headline total
-                    // still adds up.
-                    item.Scan = CleanScan.Empty;
+                    // A failed scan leaves nothing to clean, like a cancelled one; the text is
+                    // set after Scan, whose change blanks it.
+                    item.Scan = null;
+                    item.SizeText = "Échec de l'analyse";
                 }
                 finally
                 {
@@ -205,6 +206,7 @@ public sealed partial class CleanerViewModel : ObservableObject
 
         long freed = 0;
         int deleted = 0, skipped = 0;
+        bool cancelled = false;
 
         foreach (CleanCategoryItem item in selected)
         {
@@ -222,8 +224,8 @@ public sealed partial class CleanerViewModel : ObservableObject
             }
             catch (OperationCanceledException)
             {
-                // Cancellation stops the whole run, but the finally block still resets this item
-                // and the code after the loop still reports Done with the partial totals.
+                // Cancellation stops the whole run; the finally block still resets this item.
+                cancelled = true;
                 break;
             }
             catch (Exception ex)
@@ -244,6 +246,9 @@ public sealed partial class CleanerViewModel : ObservableObject
                 item.DetailText = result is { SkippedFiles: > 0 } ? Loc.F($"{result.SkippedFiles:N0} ignorés") : "";
             }
         }
+
+        // A cancelled run neither claims to have finished nor records the step.
+        if (cancelled) return;
 
         Progress = 100;
         State = CleanerState.Done;

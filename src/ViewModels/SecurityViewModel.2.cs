@@ -384,11 +384,22 @@ public sealed partial class SecurityViewModel : ObservableObject
     /// <summary>Télécharge les dernières définitions de virus.</summary>
     public async Task UpdateSignaturesAsync()
     {
-        // Unlike ScanAsync there is no CanScan check and no try/finally, so if the service throws,
-        // IsUpdatingSignatures stays true and scanning stays disabled.
+        // Unlike ScanAsync there is no CanScan check. A service that throws counts as a failed
+        // update.
         IsUpdatingSignatures = true;
-        var ok = await Task.Run(SecurityService.UpdateSignaturesAsync);
-        IsUpdatingSignatures = false;
+        var ok = false;
+        try
+        {
+            ok = await Task.Run(SecurityService.UpdateSignaturesAsync);
+        }
+        catch (Exception ex)
+        {
+            AppLog.Error("Définitions de virus", ex);
+        }
+        finally
+        {
+            IsUpdatingSignatures = false;
+        }
 
         ShowMessage(
             "Définitions de virus",
@@ -471,10 +482,8 @@ public sealed partial class SecurityViewModel : ObservableObject
         var report = await Task.Run(() => OrphanCleaner.Clean(orphans.Select(o => o.Finding).ToList()));
 
         var failed = report.Outcomes.Where(o => !o.Success).Select(o => o.Item.DisplayPath).ToHashSet();
-        // An orphan is removed from the list only when its Id appears in none of the failed
-        // display paths. The match is a substring test, so one failure can also keep other entries
-        // whose Id is contained in that path.
-        foreach (var orphan in orphans.Where(o => !failed.Any(f => f.Contains(o.Finding.Target.Id, StringComparison.OrdinalIgnoreCase))))
+        // An orphan is removed from the list only when its own entry is not among the failed ones.
+        foreach (var orphan in orphans.Where(o => !failed.Contains(OrphanCleaner.ToLeftover(o.Finding.Target!).DisplayPath)))
         {
             Findings.Remove(orphan);
         }

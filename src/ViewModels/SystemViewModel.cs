@@ -22,17 +22,23 @@ public sealed partial class SystemViewModel : ObservableObject
     public bool IsReady => !IsLoading;
 
     /// <summary>
-    /// With refresh false the service may reuse an earlier report; IsLoading stays true if the call
-    /// throws.
+    /// With refresh false the service may reuse an earlier report; IsLoading clears even if the
+    /// call throws.
     /// </summary>
     public async Task LoadAsync(bool refresh = false)
     {
         IsLoading = true;
-        _report = await SystemInfoService.GetReportAsync(refresh);
-        // Sections is assigned before IsLoading clears, so the view shows them together with
-        // IsReady.
-        Sections = _report.Sections;
-        IsLoading = false;
+        try
+        {
+            _report = await SystemInfoService.GetReportAsync(refresh);
+            // Sections is assigned before IsLoading clears, so the view shows them together with
+            // IsReady.
+            Sections = _report.Sections;
+        }
+        finally
+        {
+            IsLoading = false;
+        }
     }
 
     /// <summary>Rapport en texte.</summary>

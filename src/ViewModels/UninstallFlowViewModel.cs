@@ -383,14 +383,20 @@ public sealed partial class UninstallFlowViewModel : ObservableObject
         IReadOnlyList<Leftover> leftovers;
         try
         {
-            // A failed scan is logged and treated as no leftovers, which ends the flow as if the
-            // PC were clean.
             leftovers = await Task.Run(() => LeftoverScanner.Scan(Program, _request.AllPrograms, _cts.Token, _anchors, null));
         }
         catch (Exception ex)
         {
+            // A failed search ends the flow as failed, never as a clean PC.
             AppLog.Error($"Recherche des restes de « {Program.Name} »", ex);
-            leftovers = [];
+            ScanStep.Set(StepStatus.Failed, "Échec de l'analyse");
+            CleanupStep.Set(StepStatus.Skipped, "Rien à supprimer");
+
+            Finish(
+                "Désinstallation terminée",
+                Loc.F($"La recherche des restes de « {Program.Name} » a échoué : aucun reste n'a été supprimé."));
+
+            return;
         }
 
         Leftovers.Clear();

@@ -330,10 +330,28 @@ public sealed partial class UpdatesViewModel : ObservableObject
             if (item is not null) item.StatusText = p.Status;
         });
 
-        // There is no try/catch here. If Install throws, IsDriversBusy stays true and the selected
-        // rows stay in the Running state.
-        var (results, reboot) = await Task.Run(() =>
-            WindowsUpdateService.Install(selected.Select(s => s.Driver).ToList(), progress));
+        IReadOnlyList<Zenvorix.Services.Updates.DriverInstallResult> results;
+        bool reboot;
+        try
+        {
+            (results, reboot) = await Task.Run(() =>
+                WindowsUpdateService.Install(selected.Select(s => s.Driver).ToList(), progress));
+        }
+        catch (Exception ex)
+        {
+            // An install that throws marks every selected row as failed.
+            AppLog.Error("Installation des pilotes", ex);
+            foreach (var item in selected)
+            {
+                item.State = UpdateItemState.Failed;
+                item.StatusText = ex.Message;
+            }
+            return;
+        }
+        finally
+        {
+            IsDriversBusy = false;
+        }
 
         foreach (var result in results)
         {
@@ -342,8 +360,6 @@ public sealed partial class UpdatesViewModel : ObservableObject
             item.State = result.Success ? UpdateItemState.Done : UpdateItemState.Failed;
             item.StatusText = result.Message;
         }
-
-        IsDriversBusy = false;
 
         int installed = results.Count(r => r.Success);
         // The step is recorded only when every returned result succeeded. An empty result list is

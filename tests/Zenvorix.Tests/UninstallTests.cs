@@ -39,6 +39,7 @@ public class UninstallRegistryRuleTests
     [InlineData(RegistryHive.LocalMachine, @"SOFTWARE\Microsoft\Windows", false)]
     [InlineData(RegistryHive.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Acme", true)]
     [InlineData(RegistryHive.CurrentUser, @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\acme.exe", true)]
+    [InlineData(RegistryHive.LocalMachine, @"SOFTWARE\Microsoft\Active Setup\Installed Components\{7E57AB1E-0000-4000-8000-6A7264797801}", true)]
     [InlineData(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Services\EventLog\Application\Acme", true)]
     [InlineData(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Services\EventLog\Application", false)]
     [InlineData(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Services\Acme", false)]

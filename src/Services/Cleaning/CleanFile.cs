@@ -16,6 +16,7 @@ public sealed class CleanScan
         Files = files;
         Roots = roots;
         Warning = warning;
+        PruneRoots = roots;
         // Size and Count come from the list passed in; both are init-settable, so an object
         // initializer can overwrite them and they may then disagree with Files.
         Size = files.Sum(f => f.Size);
@@ -24,6 +25,12 @@ public sealed class CleanScan
 
     public IReadOnlyList<CleanFile> Files { get; }
     public IReadOnlyList<string> Roots { get; }
+
+    /// <summary>
+    /// Roots whose emptied subfolders Clean removes. A single file's folder is a root without
+    /// being one of them.
+    /// </summary>
+    public IReadOnlyList<string> PruneRoots { get; init; }
 
     /// <summary>Optional warning attached to the scan.</summary>
     public string? Warning { get; }

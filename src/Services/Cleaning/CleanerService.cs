@@ -225,7 +225,7 @@ public static class CleanerService
             var info = new FileInfo(path);
             return info.Exists
                 ? new CleanScan([new CleanFile(info.FullName, info.Length)],
-                    [Path.GetDirectoryName(path)!], null)
+                    [Path.GetDirectoryName(path)!], null) { PruneRoots = [] }
                 : CleanScan.Empty;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
@@ -235,7 +235,10 @@ public static class CleanerService
     }
 
     private static CleanScan Merge(CleanScan a, CleanScan b) =>
-        new([.. a.Files, .. b.Files], [.. a.Roots, .. b.Roots], a.Warning ?? b.Warning);
+        new([.. a.Files, .. b.Files], [.. a.Roots, .. b.Roots], a.Warning ?? b.Warning)
+        {
+            PruneRoots = [.. a.PruneRoots, .. b.PruneRoots],
+        };
 
     private static CleanScan ScanRecycleBin()
     {
@@ -333,8 +336,8 @@ public static class CleanerService
         }
 
         // Empty folders are pruned only after all files are handled, and a root itself is never
-        // removed, only its emptied subfolders.
-        foreach (var root in scan.Roots) RemoveEmptyDirectories(root, isRoot: true);
+        // removed, only its emptied subfolders. A single file's folder is not pruned.
+        foreach (var root in scan.PruneRoots) RemoveEmptyDirectories(root, isRoot: true);
 
         return new CleanResult(freed, deleted, skipped);
     }

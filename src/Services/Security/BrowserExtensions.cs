@@ -139,9 +139,13 @@ public static class BrowserExtensions
         foreach (var dir in SafeDirectories(folder))
         {
             string id = Path.GetFileName(dir);
-            // The version folder used is the last one in ordinal order. If it has no readable
-            // manifest, the extension is skipped.
-            string? version = SafeDirectories(dir).OrderByDescending(d => d, StringComparer.Ordinal).FirstOrDefault();
+            // The version folder used is the highest version: each number of "1.10.0_0" is
+            // compared as a number, so 1.10 beats 1.9. If it has no readable manifest, the
+            // extension is skipped.
+            string? version = SafeDirectories(dir)
+                .OrderByDescending(d => System.Text.RegularExpressions.Regex.Replace(
+                    Path.GetFileName(d).Replace('_', ' '), @"\d+", m => m.Value.PadLeft(10, '0')), StringComparer.Ordinal)
+                .FirstOrDefault();
             // A manifest that is not a JSON object, or cannot be read, skips the extension without
             // failing the rest of the profile.
             if (version is null || ReadJson(Path.Combine(version, "manifest.json")) is not JsonObject manifest)

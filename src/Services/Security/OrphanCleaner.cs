@@ -20,8 +20,8 @@ public static class OrphanCleaner
         return LeftoverRemover.Remove("Entrées orphelines", items, null);
     }
 
-    /// <summary>Chaque DisplayPath contient l'Id de la cible : la page retrouve les échecs par lui.</summary>
-    private static Leftover ToLeftover(FindingTarget target) => target.Kind switch
+    /// <summary>Chaque cible a son propre DisplayPath : la page retrouve les échecs par lui.</summary>
+    public static Leftover ToLeftover(FindingTarget target) => target.Kind switch
     {
         TargetKind.ScheduledTask => new Leftover
         {

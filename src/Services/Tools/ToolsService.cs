@@ -236,9 +236,8 @@ public static class ToolsService
             if (ev is null) return null;
 
             var when = ev.TimeCreated?.ToString("dd/MM/yyyy") ?? Loc.T("date inconnue");
-            // Event 1201 is treated as errors found; any other id from this provider is reported
-            // as a clean test.
-            return ev.Id == 1201
+            // 1102 et 1202 : le test a trouvé des erreurs ; 1101 et 1201 : aucune erreur.
+            return ev.Id is 1102 or 1202
                 ? new ToolResult(ToolSeverity.Error, "Erreurs de mémoire détectées",
                     Loc.F($"Le test du {when} a trouvé des erreurs : une barrette de RAM est probablement défectueuse. Testez-les une par une, ou désactivez le profil XMP pour vérifier."),
                     ToolFollowUp.None)

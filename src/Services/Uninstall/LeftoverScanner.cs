@@ -1088,9 +1088,9 @@ public static partial class LeftoverScanner
         }
 
         long? size = null;
-        // The size stays null when the file cannot be read. An access refusal is not caught here.
+        // The size stays null when the file cannot be read.
         try { size = new FileInfo(path).Length; }
-        catch (IOException) { }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
 
         ctx.Results.Add(new Leftover
         {

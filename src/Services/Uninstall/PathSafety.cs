@@ -257,7 +257,7 @@ public static class PathSafety
 
         // The installed local components are named after a program or a GUID: safe to remove.
         if (key.StartsWith(@"software\microsoft\active setup\installed components\", StringComparison.OrdinalIgnoreCase))
-            return parts.Length == 6;
+            return parts.Length == 5;
 
         // Anything else under SOFTWARE\Microsoft is treated as system-owned. A vendor key such as
         // SOFTWARE\Vendor\App is deletable.

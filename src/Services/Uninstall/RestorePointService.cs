@@ -183,12 +183,9 @@ public static class RestorePointService
                 $"export \"HKLM\\{PolicyKey}\" \"{backup}\" /y /reg:64") { UseShellExecute = false, CreateNoWindow = true })!;
             using (export)
             {
-                // The exit code is read even when the 15 s wait ran out. On a process that has not
-                // exited, that throws InvalidOperationException, which the catch below does not
-                // cover.
-                export.WaitForExit(15000);
-                // A key that does not exist makes reg.exe fail, so nothing is deleted.
-                if (export.ExitCode != 0) return null; // no policy saved, no policy lifted
+                // A wait that runs out counts as a failed export. A key that does not exist makes
+                // reg.exe fail, so nothing is deleted.
+                if (!export.WaitForExit(15000) || export.ExitCode != 0) return null; // no policy saved, no policy lifted
             }
             // The key itself is kept and only the values are removed. An empty key is what
             // IsBlockedByPolicy treats as no block.
