@@ -17,7 +17,7 @@ public static class AutoStart
     public const string TrayArgument = "--tray";
 
     private const int TASK_TRIGGER_LOGON = 9, TASK_ACTION_EXEC = 0, TASK_CREATE_OR_UPDATE = 6;
-    private const int TASK_LOGON_INTERACTIVE_TOKEN = 3, TASK_RUNLEVEL_LUA = 0, TASK_RUNLEVEL_HIGHEST = 1;
+    private const int TASK_LOGON_INTERACTIVE_TOKEN = 3, TASK_RUNLEVEL_LUA = 0;
 
     /// <summary>Vrai si la tâche existe et reste activée.</summary>
     public static bool IsEnabled
@@ -144,9 +144,8 @@ public static class AutoStart
         definition.RegistrationInfo.Description = "Ouvre Zenvorix dans la zone de notification à l'ouverture de session.";
         definition.Principal.UserId = user;
         definition.Principal.LogonType = TASK_LOGON_INTERACTIVE_TOKEN;
-        // Activé en administrateur, Zenvorix redémarre avec ces droits, sans demande de
-        // confirmation ; sinon avec ceux de l'utilisateur.
-        definition.Principal.RunLevel = Elevation.IsElevated ? TASK_RUNLEVEL_HIGHEST : TASK_RUNLEVEL_LUA;
+        // Toujours avec les droits ordinaires de l'utilisateur.
+        definition.Principal.RunLevel = TASK_RUNLEVEL_LUA;
         // Les réglages par défaut d'une tâche ne conviennent pas à un programme qui reste ouvert :
         // pas de départ sur batterie, arrêt au bout de 72 h, priorité basse.
         definition.Settings.DisallowStartIfOnBatteries = false;

@@ -117,7 +117,7 @@ public sealed partial class MainWindow : Window
     private void OnStepValidated(object? sender, MaintenancePlan.Step step) => DispatcherQueue.TryEnqueue(() =>
     {
         MaintenancePlan.Step? next = MaintenancePlan.Steps.FirstOrDefault(s => MaintenancePlan.DoneAt(s) is null);
-        StepInfo.Message = Loc.F($"Étape validée : {step.Title}") + (next is null ? "" : Loc.F($" · Suivante : {next.Title}"));
+        StepInfo.Message = Loc.F($"Étape validée : {Loc.T(step.Title)}") + (next is null ? "" : Loc.F($" · Suivante : {Loc.T(next.Title)}"));
         StepInfo.IsOpen = true;
     });
 

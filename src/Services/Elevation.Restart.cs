@@ -8,14 +8,16 @@ public static partial class Elevation
     /// <summary>
     /// Relance cet exécutable en administrateur (verbe « runas »), avec les arguments
     /// d'origine et <see cref="Program.RelaunchArgument"/> pour que la nouvelle instance
-    /// attende celle-ci, puis quitte. Faux si l'utilisatrice refuse l'élévation.
+    /// attende celle-ci, puis quitte. <see cref="AutoStart.TrayArgument"/> n'est pas repris :
+    /// la fenêtre en cours d'usage ne doit pas disparaître dans la zone de notification.
+    /// Faux si l'utilisatrice refuse l'élévation.
     /// </summary>
     public static bool RestartElevated()
     {
         string? exe = Environment.ProcessPath;
         if (exe is null) return false;
         ProcessStartInfo start = new(exe) { UseShellExecute = true, Verb = "runas" };
-        foreach (string arg in Environment.GetCommandLineArgs().Skip(1).Where(a => a != Program.RelaunchArgument))
+        foreach (string arg in Environment.GetCommandLineArgs().Skip(1).Where(a => a != Program.RelaunchArgument && a != AutoStart.TrayArgument))
             start.ArgumentList.Add(arg);
         start.ArgumentList.Add(Program.RelaunchArgument);
         try

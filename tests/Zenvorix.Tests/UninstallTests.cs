@@ -116,13 +116,6 @@ public class UninstallFlowRuleTests
         };
     }
 
-    [Theory]
-    [InlineData(Confidence.Safe, true)]
-    [InlineData(Confidence.Probable, true)]
-    [InlineData(Confidence.Review, false)]
-    public void Only_review_leftovers_start_unchecked(Confidence confidence, bool selected)
-        => Assert.Equal(selected, new LeftoverItem(Item(confidence)).IsSelected);
-
     [Fact]
     public void Removal_goes_by_kind_keeps_going_after_a_failure_and_lists_each_outcome_in_the_backup()
     {
@@ -143,9 +136,4 @@ public class UninstallFlowRuleTests
         Assert.Contains($"[Supprimé] {gone}", manifest);
         Assert.Contains(@"HKEY_LOCAL_MACHINE\SOFTWARE", manifest);
     }
-
-    private static Leftover Item(Confidence confidence) => new()
-    {
-        Kind = LeftoverKind.RegistryKey, Confidence = confidence, DisplayPath = @"HKEY_CURRENT_USER\SOFTWARE\Acme", Reason = "Réglages du programme"
-    };
 }

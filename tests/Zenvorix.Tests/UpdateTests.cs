@@ -15,7 +15,8 @@ public class WingetTableTests
             "7-Zip 23.01 (x64)                           7zip.7zip                         23.01        24.08        winget\r\n" +
             "Microsoft Visual Studio Code Insiders (Us…  Microsoft.VisualStudioCode.Insi…  1.95.0       1.96.0       winget\r\n" +
             "Contoso Tool                                Contoso.Tool                      Unknown      2.0          winget\r\n" +
-            "3 upgrades available.\r\n" +
+            "Sideloaded App                              Sideloaded.App                    1.0          1.1\r\n" +
+            "4 upgrades available.\r\n" +
             "\r\n" +
             "The following packages have an upgrade available, but require explicit targeting for upgrade:\r\n" +
             "Name        Id               Version Available Source\r\n" +
@@ -29,6 +30,7 @@ public class WingetTableTests
             new SoftwareUpdate("7-Zip 23.01 (x64)", "7zip.7zip", "23.01", "24.08", "winget", false),
             new SoftwareUpdate("Microsoft Visual Studio Code Insiders (Us…", "Microsoft.VisualStudioCode.Insi…", "1.95.0", "1.96.0", "winget", false),
             new SoftwareUpdate("Contoso Tool", "Contoso.Tool", "Unknown", "2.0", "winget", false),
+            new SoftwareUpdate("Sideloaded App", "Sideloaded.App", "1.0", "1.1", "", false),
             new SoftwareUpdate("Discord", "Discord.Discord", "1.0.9", "1.0.9170", "winget", true),
         ], updates);
     }

@@ -250,10 +250,11 @@ public static class WingetService
     }
 
     /// <summary>Une ligne du tableau, ou null pour ce qui n'en est pas une (le décompte qui suit le
-    /// tableau, une ligne vide) : chaque colonne doit commencer après un espace.</summary>
+    /// tableau, une ligne vide) : chaque colonne doit commencer après un espace. Une colonne qui
+    /// commence après la fin de la ligne est une cellule vide.</summary>
     private static SoftwareUpdate? ReadRow(string line, List<int> starts, bool explicitTarget)
     {
-        if (line.Length <= starts[3] || starts.Skip(1).Any(s => line[s - 1] != ' ')) return null;
+        if (line.Length <= starts[3] || starts.Skip(1).Any(s => s <= line.Length && line[s - 1] != ' ')) return null;
         string Cell(int c) => starts[c] >= line.Length ? ""
             : (c + 1 < starts.Count ? line[starts[c]..Math.Min(starts[c + 1], line.Length)] : line[starts[c]..]).Trim();
 
