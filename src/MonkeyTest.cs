@@ -133,9 +133,11 @@ internal static class MonkeyTest
                 {
                     Trace($"GEL : l'interface a mis {ms / 1000.0:0.0} s à répondre");
                     stats.Freezes++;
+                    string last;
+                    lock (stats.Trail) last = string.Join(" | ", stats.Trail.TakeLast(3));
                     lock (stats.Errors)
                     {
-                        stats.Errors.Add($"GEL de l'interface : {ms / 1000.0:0.0} s (après : {string.Join(" | ", stats.Trail.TakeLast(3))})");
+                        stats.Errors.Add($"GEL de l'interface : {ms / 1000.0:0.0} s (après : {last})");
                     }
                 }
                 await Task.Delay(250);
@@ -549,11 +551,15 @@ internal static class MonkeyTest
 
     private static void Trail(Stats stats, string text)
     {
-        stats.Trail.Add(text);
-        // Only the last 50 actions are kept; error entries quote at most the last 5.
-        if (stats.Trail.Count > 50)
+        // The watchdog thread reads the trail, so writes take its lock.
+        lock (stats.Trail)
         {
-            stats.Trail.RemoveAt(0);
+            stats.Trail.Add(text);
+            // Only the last 50 actions are kept; error entries quote at most the last 5.
+            if (stats.Trail.Count > 50)
+            {
+                stats.Trail.RemoveAt(0);
+            }
         }
         Trace(text);
     }

@@ -49,14 +49,16 @@ public static class IconCache
     {
         try
         {
-            // Checks files only, so a folder path yields null here despite the summary.
-            if (!File.Exists(path))
+            // A file or a folder; any other path yields null.
+            if (!File.Exists(path) && !Directory.Exists(path))
             {
                 return null;
             }
 
-            var file = await StorageFile.GetFileFromPathAsync(path);
-            using var thumbnail = await file.GetThumbnailAsync(
+            IStorageItemProperties item = File.Exists(path)
+                ? await StorageFile.GetFileFromPathAsync(path)
+                : await StorageFolder.GetFolderFromPathAsync(path);
+            using var thumbnail = await item.GetThumbnailAsync(
                 Windows.Storage.FileProperties.ThumbnailMode.SingleItem,
                 size,
                 Windows.Storage.FileProperties.ThumbnailOptions.UseCurrentScale);

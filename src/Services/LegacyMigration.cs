@@ -57,6 +57,7 @@ public static class LegacyMigration
             catch (Exception inner) when (inner is IOException or UnauthorizedAccessException)
             {
                 // L'ancien dossier reste intact.
+                AppLog.Error("Migration du dossier de données", inner);
             }
         }
     }

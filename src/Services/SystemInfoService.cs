@@ -232,8 +232,8 @@ public static class SystemInfoService
     /// <summary>Decodes the SMBIOS memory type code used by Win32_PhysicalMemory.</summary>
     private static string? MemoryType(ulong smbiosType) => smbiosType switch
     {
-        20 => "DDR",
-        21 => "DDR2",
+        18 => "DDR",
+        19 => "DDR2",
         24 => "DDR3",
         26 => "DDR4",
         29 => "LPDDR3",

@@ -49,8 +49,8 @@ public sealed class AntivirusItem
         }
     }
 
-    public bool IsActive => product.Enabled;
-    public bool IsInactive => !product.Enabled;
+    public bool IsActive => !product.Orphaned && product.Enabled;
+    public bool IsInactive => !product.Orphaned && !product.Enabled;
 }
 
 public sealed class ThreatItem

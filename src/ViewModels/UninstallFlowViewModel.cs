@@ -213,7 +213,7 @@ public sealed partial class UninstallFlowViewModel : ObservableObject
 
         if (result is RestorePointResult.Created or RestorePointResult.Requested)
         {
-            RestoreStep.Set(StepStatus.Done, "Créé");
+            RestoreStep.Set(StepStatus.Done, result is RestorePointResult.Created ? "Créé" : "Demandé à Windows");
             return true;
         }
 
@@ -289,6 +289,7 @@ public sealed partial class UninstallFlowViewModel : ObservableObject
         Phase = FlowPhase.WaitingUninstaller;
 
         await WaitForUninstallerAsync(process);
+        process?.Dispose();
 
         // The uninstaller counts as Done even when the program is still registered; the review
         // note then says that removing the checked items removes it by force.

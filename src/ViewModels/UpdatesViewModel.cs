@@ -64,6 +64,7 @@ public sealed partial class UpdatesViewModel : ObservableObject
                 SoftwareSummary = "winget est introuvable sur ce PC.";
                 return;
             }
+            IsWingetMissing = false;
 
             // Scan runs on the thread pool, but the await resumes on the UI thread, so
             // ShowScanResults below can touch the bound collections. The result is kept in

@@ -119,7 +119,7 @@ public sealed partial class CleanerPage : Page
         await new ContentDialog
         {
             XamlRoot = XamlRoot,
-            Title = c.Name,
+            Title = Loc.T(c.Name),
             Content = list,
             CloseButtonText = "Fermer",
             Resources = { ["ContentDialogMaxWidth"] = 1000.0 }

@@ -25,6 +25,16 @@ public class UninstallNameTests
     [Fact]
     public void Normalize_keeps_only_lowercase_letters_and_digits()
         => Assert.Equal("acmepaint2", LeftoverScanner.Normalize("Acme-Paint 2 !"));
+
+    [Fact]
+    public void Identity_names_leave_out_generic_publishers()
+    {
+        var program = new InstalledProgram
+        {
+            Id = "test", Kind = ProgramKind.Desktop, Name = "Acme Paint", Publisher = "Microsoft Corporation",
+        };
+        Assert.Equal(["acmepaint"], LeftoverScanner.IdentityNames(program));
+    }
 }
 
 public class UninstallRegistryRuleTests

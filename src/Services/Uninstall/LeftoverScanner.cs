@@ -184,7 +184,7 @@ public static partial class LeftoverScanner
         if (CleanPublisher(program.Publisher) is { } publisher)
         {
             var normalized = Normalize(publisher);
-            if (normalized.Length >= 3)
+            if (normalized.Length >= 3 && !GenericNames.Contains(normalized))
                 yield return normalized;
         }
 
@@ -192,7 +192,7 @@ public static partial class LeftoverScanner
         if (dir is not null)
         {
             var name = Normalize(Path.GetFileName(dir));
-            if (name.Length >= 3)
+            if (name.Length >= 3 && !GenericNames.Contains(name))
                 yield return name;
 
             var parentName = Path.GetDirectoryName(dir) is { } parent

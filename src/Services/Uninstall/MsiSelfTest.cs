@@ -77,7 +77,7 @@ public static class MsiSelfTest
                         && hklm.OpenSubKey(component) is null && hklm.OpenSubKey(upgrade) is null;
             report.AppendLine($"Suppression : {error ?? "ok"} · tout retiré : {gone}");
 
-            var imp = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
+            using var imp = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
                 "reg.exe", $"import \"{backup}\" /reg:64") { CreateNoWindow = true, UseShellExecute = false })!;
             imp.WaitForExit(30000);
             bool restored = new[] { product, features, userData, uninstall }.All(p => hklm.OpenSubKey(p) is not null)
