@@ -50,12 +50,13 @@ public static class IconCache
         try
         {
             // A file or a folder; any other path yields null.
-            if (!File.Exists(path) && !Directory.Exists(path))
+            var isFile = File.Exists(path);
+            if (!isFile && !Directory.Exists(path))
             {
                 return null;
             }
 
-            IStorageItemProperties item = File.Exists(path)
+            IStorageItemProperties item = isFile
                 ? await StorageFile.GetFileFromPathAsync(path)
                 : await StorageFolder.GetFolderFromPathAsync(path);
             using var thumbnail = await item.GetThumbnailAsync(
