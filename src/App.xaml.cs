@@ -77,9 +77,9 @@ public partial class App : Application
                 }
                 UiTranslator.TranslateNow(frame);
                 frame.UpdateLayout();
-                (int shown, List<string> unTranslated) = UiTranslator.TranslateNow(frame);
-                report.AppendLine($"== {tag} : {shown} textes affichés, {unTranslated.Count} restés en français");
-                foreach (string text in unTranslated)
+                (int shown, List<string> untranslated) = UiTranslator.TranslateNow(frame);
+                report.AppendLine($"== {tag} : {shown} textes affichés, {untranslated.Count} restés en français");
+                foreach (string text in untranslated)
                 {
                     // Each untranslated text is kept on a single report line, so a string with
                     // line breaks cannot split into several entries.
@@ -134,7 +134,7 @@ public partial class App : Application
                 // If the path has no ".png", Replace changes nothing, and the sign-in picture
                 // overwrites the first one.
                 await SavePictureAsync(root, shot.Replace(".png", "-connexion.png"));
-                MainWindow.SignInOverlayClose();
+                MainWindow.HideSignIn();
             }
 
             // A copy is taken before looping. The list appears twice, so each page is visited once
@@ -149,10 +149,10 @@ public partial class App : Application
                 MainWindow.NavigateTo(tag, null);
                 await Task.Delay(2000);
 
-                (int shown, List<string> unTranslated) = MainWindow.Content is { } content
+                (int shown, List<string> untranslated) = MainWindow.Content is { } content
                     ? UiTranslator.TranslateNow(content)
                     : (0, new List<string>());
-                report.AppendLine($"== {tag} : {shown} textes, {UiTranslator.Changes - changesBefore} traduits, {unTranslated.Count} restés en français, {errors.Count - errorsBefore} erreur(s)");
+                report.AppendLine($"== {tag} : {shown} textes, {UiTranslator.Changes - changesBefore} traduits, {untranslated.Count} restés en français, {errors.Count - errorsBefore} erreur(s)");
                 // Only the errors added since this page started are listed under it.
                 foreach (string error in errors.Skip(errorsBefore))
                 {
@@ -193,7 +193,7 @@ public partial class App : Application
         {
             // The screen is shown at 45 % with a fixed version number, so the picture can be taken
             // without a real download.
-            MainWindow.PreviewUpdateScreen(Loc.F($"Mise à jour vers la version {"0.4.1"}…"), 0.45);
+            MainWindow.ShowUpdateScreen(Loc.F($"Mise à jour vers la version {"0.4.1"}…"), 0.45);
             await Task.Delay(3000);
             // A capture failure is written to a separate file and does not stop the update run.
             try { await SavePictureAsync(root, shot); }
@@ -205,10 +205,10 @@ public partial class App : Application
         if (!await MainWindow.UpdateAtStartupAsync())
         {
             // Aucune mise à jour : mode installé, on ouvre l'application normalement.
-            string? log = Environment.GetEnvironmentVariable("ZENVORIX_TEST_NO_INSTALL");
-            if (!string.IsNullOrEmpty(log))
+            string? noInstallReport = Environment.GetEnvironmentVariable("ZENVORIX_TEST_NO_INSTALL");
+            if (!string.IsNullOrEmpty(noInstallReport))
             {
-                File.WriteAllText(log, $"pas de mise à jour : Zenvorix s'ouvre normalement (écran de mise à jour caché : {MainWindow.UpdateScreenHidden})");
+                File.WriteAllText(noInstallReport, $"pas de mise à jour : Zenvorix s'ouvre normalement (écran de mise à jour caché : {MainWindow.UpdateScreenHidden})");
             }
             MainWindow.CloseForTest();
             Exit();
@@ -357,11 +357,11 @@ public partial class App : Application
                 bool was = entry.IsEnabled;
                 // The state is toggled, read back from a fresh listing, then restored and read
                 // back again. The last field shows whether the original state came back.
-                StartupChangeResult r1 = StartupService.SetEnabled(entry, !was);
+                StartupChangeResult toggleResult = StartupService.SetEnabled(entry, !was);
                 bool mid = StartupService.GetEntries().First(e => e.TaskPath == entry.TaskPath).IsEnabled;
-                StartupChangeResult r2 = StartupService.SetEnabled(entry, was);
+                StartupChangeResult restoreResult = StartupService.SetEnabled(entry, was);
                 bool end = StartupService.GetEntries().First(e => e.TaskPath == entry.TaskPath).IsEnabled;
-                report.AppendLine($"Aller-retour sur {entry.TaskPath} : départ={was} → {r1}/{mid} → {r2}/{end} (retour à l'état d'origine : {end == was})");
+                report.AppendLine($"Aller-retour sur {entry.TaskPath} : départ={was} → {toggleResult}/{mid} → {restoreResult}/{end} (retour à l'état d'origine : {end == was})");
             }
             File.WriteAllText(cli[startupTest + 2], report.ToString());
             Exit();
@@ -373,25 +373,25 @@ public partial class App : Application
         if (autoStart >= 0 && autoStart + 1 < cli.Length)
         {
             bool was = AutoStart.IsEnabled;
-            string? e1 = AutoStart.SetEnabled(true);
+            string? enableError = AutoStart.SetEnabled(true);
             bool on = AutoStart.IsEnabled;
-            string? e2 = AutoStart.SetEnabled(false);
+            string? disableError = AutoStart.SetEnabled(false);
             bool off = AutoStart.IsEnabled;
             // The state is only restored when it was on, because the round trip always ends in the
             // off state.
             if (was) AutoStart.SetEnabled(true); // on remet l'état d'origine
             File.WriteAllText(cli[autoStart + 1],
-                $"départ={was} · activer={e1 ?? "ok"}/{on} · désactiver={e2 ?? "ok"}/{off} · fin={AutoStart.IsEnabled}");
+                $"départ={was} · activer={enableError ?? "ok"}/{on} · désactiver={disableError ?? "ok"}/{off} · fin={AutoStart.IsEnabled}");
             Exit();
             return;
         }
 
         // Désinstallation par l'installeur : un audit qui ne touche à rien, et un
         // aller-retour réel.
-        int msiProbe = Array.IndexOf(cli, "--audit-msi");
-        if (msiProbe >= 0 && msiProbe + 1 < cli.Length)
+        int msiAudit = Array.IndexOf(cli, "--audit-msi");
+        if (msiAudit >= 0 && msiAudit + 1 < cli.Length)
         {
-            Zenvorix.Services.Uninstall.MsiSelfTest.Audit(cli[msiProbe + 1]);
+            Zenvorix.Services.Uninstall.MsiSelfTest.Audit(cli[msiAudit + 1]);
             Exit();
             return;
         }
@@ -445,10 +445,10 @@ public partial class App : Application
         }
 
         // Audit : restes de désinstallation. Aucune écriture, juste un rapport.
-        int leftoversTest = Array.IndexOf(cli, "--audit-leftovers");
-        if (leftoversTest >= 0 && leftoversTest + 1 < cli.Length)
+        int leftoversAudit = Array.IndexOf(cli, "--audit-leftovers");
+        if (leftoversAudit >= 0 && leftoversAudit + 1 < cli.Length)
         {
-            Zenvorix.Services.Uninstall.LeftoverAudit.Run(cli[leftoversTest + 1]);
+            Zenvorix.Services.Uninstall.LeftoverAudit.Run(cli[leftoversAudit + 1]);
             Exit();
             return;
         }

@@ -143,7 +143,7 @@ public sealed partial class MainWindow : Window
         EmailInput.Focus(FocusState.Programmatic);
     }
 
-    public void SignInOverlayClose() => SignInOverlay.Visibility = Visibility.Collapsed;
+    public void HideSignIn() => SignInOverlay.Visibility = Visibility.Collapsed;
 
     private async void SignIn_Click(object sender, RoutedEventArgs e)
     {
@@ -155,14 +155,14 @@ public sealed partial class MainWindow : Window
         SignInButton.IsEnabled = true;
         if (error is null)
         {
-            SignInOverlayClose();
+            HideSignIn();
             return;
         }
         SignInError.Text = error;
         SignInError.Visibility = Visibility.Visible;
     }
 
-    private void SignInLater_Click(object sender, RoutedEventArgs e) => SignInOverlayClose();
+    private void SignInLater_Click(object sender, RoutedEventArgs e) => HideSignIn();
 
     private async void Register_Click(object sender, RoutedEventArgs e) =>
         await Launcher.LaunchUriAsync(new Uri(CyrilioAccount.RegisterPage));
@@ -173,11 +173,11 @@ public sealed partial class MainWindow : Window
     // ─── Mise à jour de Zenvorix ─────────────────────────────────
 
     /// <summary>Montre l'écran de mise à jour ; sans progression connue, la barre tourne.</summary>
-    public void PreviewUpdateScreen(string text, double? progress)
+    public void ShowUpdateScreen(string text, double? progress)
     {
         if (!DispatcherQueue.HasThreadAccess)
         {
-            DispatcherQueue.TryEnqueue(() => PreviewUpdateScreen(text, progress));
+            DispatcherQueue.TryEnqueue(() => ShowUpdateScreen(text, progress));
             return;
         }
         UpdateText.Text = text;
@@ -195,7 +195,7 @@ public sealed partial class MainWindow : Window
         if (!AppSettings.Current.CheckAppUpdates) return false;
         try
         {
-            if (await SelfUpdate.UpdateAtStartupAsync(PreviewUpdateScreen)) return true;
+            if (await SelfUpdate.UpdateAtStartupAsync(ShowUpdateScreen)) return true;
         }
         catch (Exception ex)
         {

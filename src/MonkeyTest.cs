@@ -249,7 +249,7 @@ internal static class MonkeyTest
         window.Activate();
         await Task.Delay(3000);
         var process = Process.GetCurrentProcess();
-        long Gc()
+        long PrivateMbAfterCollect()
         {
             // Three collect-and-finalize passes let chains of finalizable objects fully drain
             // before memory is read.
@@ -273,14 +273,14 @@ internal static class MonkeyTest
             await Task.Delay(1500);
             window.NavigateTo("Privacy", null);
             await Task.Delay(500);
-            long before = Gc();
+            long before = PrivateMbAfterCollect();
             for (int i = 0; i < 25; i++)
             {
                 window.NavigateTo(tag, null);
                 await Task.Delay(700);
                 // Only pages actually reached are tracked, so pages.Count can be below 25 if
                 // navigation left no page in the frame.
-                if (((ContentControl?)FindFirst<Frame>(window.Content))?.Content is { } page)
+                if (FindFirst<Frame>(window.Content)?.Content is { } page)
                 {
                     pages.Add(new WeakReference(page));
                 }
@@ -288,15 +288,15 @@ internal static class MonkeyTest
                 await Task.Delay(300);
             }
             await Task.Delay(1500);
-            long after = Gc();
+            long after = PrivateMbAfterCollect();
             await Task.Delay(500);
-            // Taking the lower of two readings 500 s apart smooths out memory that is only briefly
+            // Taking the lower of two readings 500 ms apart smooths out memory that is only briefly
             // held after the last navigation.
-            after = Math.Min(after, Gc());
+            after = Math.Min(after, PrivateMbAfterCollect());
             int leaked = pages.Count(p => p.IsAlive);
             // More than 2 of the 25 closed pages still alive marks a leak; one or two may just be
             // held by the frame's current state or cache.
-            report.AppendLine($"{tag,-12} : {leaked,2}/{pages.Count} pages fermées encore en mémoire, mémoire {after - before:+0;-0;0} Mo pour {25} ouvertures{(leaked > 2 ? "   ← FUITE" : "")}");
+            report.AppendLine($"{tag,-12} : {leaked,2}/{pages.Count} pages fermées encore en mémoire, mémoire {after - before:+0;-0;0} Mo pour 25 ouvertures{(leaked > 2 ? "   ← FUITE" : "")}");
             File.WriteAllText(reportFile, report.ToString(), Encoding.UTF8);
         }
         // Diagnostic d'une fuite : avec ZENVORIX_DIAG_HOLD (fichier où écrire le PID), le processus
@@ -304,7 +304,7 @@ internal static class MonkeyTest
         var holdFile = Environment.GetEnvironmentVariable("ZENVORIX_DIAG_HOLD");
         if (holdFile is { Length: > 0 })
         {
-            Gc();
+            PrivateMbAfterCollect();
             File.WriteAllText(holdFile, Environment.ProcessId.ToString());
             await Task.Delay(TimeSpan.FromSeconds(120));
         }
@@ -346,7 +346,7 @@ internal static class MonkeyTest
                 break;
 
             default:     // sur la page affichée : cliquer, cocher, choisir, saisir, défiler
-                if (((ContentControl?)FindFirst<Frame>(window.Content))?.Content is not UIElement current)
+                if (FindFirst<Frame>(window.Content)?.Content is not UIElement current)
                 {
                     break;
                 }

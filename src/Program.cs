@@ -16,7 +16,7 @@ public static class Program
 {
     // Identifiant du processus principal : une marque stable retrouvée quelle que soit l'EXE
     const string InstanceKey = "Zenvorix.Principal";
-    // Argument technique : relance de Zenvorix avec élévation.
+    // Argument technique : relance de Zenvorix (élévation, changement de langue).
     public const string RelaunchArgument = "--relaunch";
 
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
@@ -70,7 +70,7 @@ public static class Program
 
         var main = AppInstance.FindOrRegisterForKey(InstanceKey);
 
-        // Relance élevée : l'ancienne instance est sur le point de se fermer.
+        // Relance : l'ancienne instance est sur le point de se fermer.
         if (!main.IsCurrent && Environment.GetCommandLineArgs().Contains(RelaunchArgument))
             for (var wait = 0; wait < 40 && !main.IsCurrent; wait++)
             {
@@ -90,11 +90,11 @@ public static class Program
         AllowSetForegroundWindow((int)main.ProcessId);
 
         var done = CreateEvent(IntPtr.Zero, manualReset: true, initialState: false, name: null);
-        var current = AppInstance.GetCurrent().GetActivatedEventArgs();
+        var activationArgs = AppInstance.GetCurrent().GetActivatedEventArgs();
         // Redirection sur un thread de fond ; le thread STA attend en pompant les messages COM.
         _ = Task.Run(() =>
         {
-            try { main.RedirectActivationToAsync(current).AsTask().Wait(); }
+            try { main.RedirectActivationToAsync(activationArgs).AsTask().Wait(); }
             finally { SetEvent(done); }
         });
         // The STA thread must keep pumping COM messages while the redirect completes on a

@@ -89,14 +89,14 @@ public sealed class TrayIcon : IDisposable
     public void Notify(string text, Action onClick)
     {
         Volatile.Write(ref _notificationClick, onClick);
-        NOTIFYICONDATA data = Data(NIF_INFO);
+        NOTIFYICONDATA data = IconData(NIF_INFO);
         data.szInfoTitle = "Zenvorix";
         data.szInfo = text;
         data.dwInfoFlags = NIIF_INFO;
         Shell_NotifyIcon(NIM_MODIFY, ref data);
     }
 
-    private NOTIFYICONDATA Data(uint flags) => new()
+    private NOTIFYICONDATA IconData(uint flags) => new()
     {
         cbSize = (uint)Marshal.SizeOf<NOTIFYICONDATA>(),
         hWnd = _window,
@@ -108,7 +108,7 @@ public sealed class TrayIcon : IDisposable
 
     private bool Add()
     {
-        NOTIFYICONDATA data = Data(NIF_MESSAGE | NIF_ICON | NIF_TIP | NIF_SHOWTIP);
+        NOTIFYICONDATA data = IconData(NIF_MESSAGE | NIF_ICON | NIF_TIP | NIF_SHOWTIP);
         if (!Shell_NotifyIcon(NIM_ADD, ref data)) return false;
         // Version 4 : événements dans le mot bas de lParam, position du clic dans wParam.
         data.uVersion = NOTIFYICON_VERSION_4;
@@ -120,7 +120,7 @@ public sealed class TrayIcon : IDisposable
     {
         if (_removed) return;
         _removed = true;
-        NOTIFYICONDATA data = Data(0);
+        NOTIFYICONDATA data = IconData(0);
         Shell_NotifyIcon(NIM_DELETE, ref data);
     }
 

@@ -105,8 +105,8 @@ public static partial class UiTranslator
                     break;
                 // Expander matches only when its header is translatable; otherwise it is passed
                 // over rather than falling through to the ContentControl case.
-                case Expander ex when Find(ex.Header) is { } he && MayChange(ex, he):
-                    ex.Header = he;
+                case Expander expander when Find(expander.Header) is { } he && MayChange(expander, he):
+                    expander.Header = he;
                     break;
                 case ContentControl content
                     when content is not SelectorItem

@@ -101,7 +101,7 @@ public sealed class Sparkline : Grid
         for (var i = 0; i < values.Count; i++)
         {
             // Clamped so out-of-range values stay inside the control.
-            var pct = (double)System.Math.Clamp(values[i], 0, 100);
+            var pct = System.Math.Clamp(values[i], 0, 100);
             // Y grows downward, so 100 % is the top (0) and 0 % the bottom.
             var point = new Point(startX + (i * step), height - (pct / 100.0 * height));
             line.Add(point);

@@ -40,7 +40,7 @@ public sealed partial class StepTile : UserControl
                 ToolTipService.SetToolTip(Tile, _step.Why);
                 // Glyph, title, tooltip and name are set once per assignment; only state-driven
                 // parts follow PropertyChanged.
-                AutomationPropertiesHelper(_step);
+                SetAutomationName(_step);
             }
 
             // Setting null leaves the last drawn state shown, since Update returns early.
@@ -48,7 +48,7 @@ public sealed partial class StepTile : UserControl
         }
     }
 
-    private void AutomationPropertiesHelper(MaintenanceStepItem step)
+    private void SetAutomationName(MaintenanceStepItem step)
     {
         AutomationProperties.SetName(Tile,
             Loc.F($"Étape {step.Number} : {step.Title}"));

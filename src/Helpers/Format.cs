@@ -10,9 +10,9 @@ namespace Zenvorix.Helpers;
 public static class Format
 {
     /// <summary>
-    /// Non-breaking space, so a number never wraps apart from its unit.
+    /// Space between a number and its unit.
     /// </summary>
-    private const char Nbsp = ' ';
+    private const char UnitSpace = ' ';
 
     /// <summary>
     /// Unit symbols for powers of 1024, in the UI language ("Ko", "Mo", "Go"
@@ -69,22 +69,22 @@ public static class Format
     public static string Duration(TimeSpan span)
     {
         // Only the day unit differs between languages; "h" and "min" are shared.
-        var d = Loc.IsEnglish ? "d" : "j"; // English: "d" for "day/days"
-        // TotalDays is used for the day count because Days is capped by nothing else here but
-        // Hours only runs 0-23, so both parts stay consistent.
+        var dayUnit = Loc.IsEnglish ? "d" : "j"; // English: "d" for "day/days"
+        // TotalDays gives the whole day count; Hours (0-23) is the remainder, so both parts stay
+        // consistent.
         if (span.TotalDays >= 1)
         {
-            return $"{(int)span.TotalDays}{Nbsp}{d} {span.Hours}{Nbsp}h {span.Minutes:00}{Nbsp}min";
+            return $"{(int)span.TotalDays}{UnitSpace}{dayUnit} {span.Hours}{UnitSpace}h {span.Minutes:00}{UnitSpace}min";
         }
 
         // Under one day, Hours equals the whole hour count.
         if (span.TotalHours >= 1)
         {
-            return $"{span.Hours}{Nbsp}h {span.Minutes:00}{Nbsp}min";
+            return $"{span.Hours}{UnitSpace}h {span.Minutes:00}{UnitSpace}min";
         }
 
         // Under one hour, seconds are dropped, so 0 to 59 seconds gives "0 min".
-        return $"{span.Minutes}{Nbsp}min";
+        return $"{span.Minutes}{UnitSpace}min";
     }
 
     /// <summary>Long date: "1 mars 2026".</summary>
