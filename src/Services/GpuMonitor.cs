@@ -109,7 +109,7 @@ public sealed partial class GpuMonitor
         try
         {
             if (PdhGetFormattedCounterArray(counter, PdhFormatDouble, ref bufferSize, out count, buffer) != 0) return values;
-            // Each PDH_FMT_COUNTER_VALUE_ITEM_W is a name pointer followed by a 16-byte value
+            // Each PDH_FMT_COUNTERVALUE_ITEM_W is a name pointer followed by a 16-byte value
             // block: on x64 that is 8 + 4 + 4 padding + 8 = 24 bytes, on x86 4 + 16 = 20 bytes,
             // because the double keeps 8-byte alignment after the 4-byte status.
             int entrySize = nint.Size + 16; // name pointer + status(4, padded to 8) + double
@@ -130,7 +130,7 @@ public sealed partial class GpuMonitor
         return values;
     }
 
-    // --- Adapter: awake since the card is there, whatever the workload displayed. ---
+    // --- Adapter: the main graphics card, found through DXGI. ---
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct DXGI_ADAPTER_DESC1

@@ -85,7 +85,7 @@ public sealed class MemoryWatcher : IDisposable
     internal sealed class Trigger
     {
         private DateTime? _aboveSince;
-        private DateTime? _last;
+        private DateTime? _lastFired;
 
         public bool Observe(bool enabled, double percent, int threshold, DateTime now)
         {
@@ -95,9 +95,9 @@ public sealed class MemoryWatcher : IDisposable
                 return false;
             }
             _aboveSince ??= now;
-            if (now - _aboveSince < Sustain || now - _last < Cooldown) return false;
+            if (now - _aboveSince < Sustain || now - _lastFired < Cooldown) return false;
             _aboveSince = null;
-            _last = now;
+            _lastFired = now;
             return true;
         }
     }

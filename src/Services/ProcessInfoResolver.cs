@@ -25,7 +25,7 @@ public sealed record ProcessDetails(string? Path, string? Description, string? C
 /// qu'une passe de <see cref="Process"/> complète.</summary>
 public sealed class ProcessMonitor
 {
-    // Un retour NT_INFO_LENGTH_MISMATCH la double et relance.
+    // Un retour STATUS_INFO_LENGTH_MISMATCH la double et relance.
     private int _bufferSize = 1 << 20;
     /// <summary>
     /// CPU totals from the previous sample, keyed by exact process identity so a reused PID never
@@ -67,7 +67,7 @@ public sealed class ProcessMonitor
                         ? (pid == 4 ? "System" : "Inconnu")
                         : new string((char*)entry->ImageName.Buffer, 0, entry->ImageName.Length / 2);
                     samples.Add(new ProcessSample(key, (int)entry->InheritedFromUniqueProcessId, name, percent,
-                        (long)entry->WorkingSetPrivateSize, (int)entry->NumberOfThreads, (int)entry->HandleCount,
+                        entry->WorkingSetPrivateSize, (int)entry->NumberOfThreads, (int)entry->HandleCount,
                         (int)entry->SessionId));
                 }
                 if (entry->NextEntryOffset == 0) break;
@@ -83,7 +83,7 @@ public sealed class ProcessMonitor
     }
 
     /// <summary>Interroge le noyau en doublant la mémoire tant que le tampon reste trop petit,
-    /// ce qui est la règle documentée de l'API (NT_INFO_LENGTH_MISMATCH).</summary>
+    /// ce qui est la règle documentée de l'API (STATUS_INFO_LENGTH_MISMATCH).</summary>
     private unsafe void* QuerySnapshot(out uint length)
     {
         for (;;)
@@ -116,8 +116,8 @@ public static class ProcessInfoResolver
     public static void Prune(IReadOnlySet<ProcessKey> alive)
     {
         // Cache.Keys is a snapshot, so removing entries while looping does not throw.
-        foreach (var pid in Cache.Keys)
-            if (!alive.Contains(pid)) Cache.TryRemove(pid, out _);
+        foreach (var key in Cache.Keys)
+            if (!alive.Contains(key)) Cache.TryRemove(key, out _);
     }
 
     /// <summary>Chemin Win32 complet de l'image, ou null si le processus n'est pas accessible.</summary>

@@ -4,7 +4,7 @@ namespace Zenvorix.Services;
 public enum MemoryWatchAction
 {
     /// <summary>
-    /// Where this action is run on low memory.
+    /// Empties the standby list (the memory cache).
     /// </summary>
     PurgeCache,
     TrimPrograms,
@@ -47,7 +47,7 @@ public enum TerminateResult
 {
     Success,
     /// <summary>
-    /// Process ended by the caller's own protection rule, not by Windows refusing access.
+    /// Refused by Zenvorix's own protection rule (the process is not ended), not by Windows refusing access.
     /// </summary>
     Protected,
     AccessDenied,

@@ -9,16 +9,16 @@ using Windows.Management.Deployment;
 
 namespace Zenvorix.Services;
 
-/// <summary>Một mục khởi động cùng Windows.</summary>
-/// <param name="Name">Tên hiển thị.</param>
-/// <param name="Command">Dòng lệnh (hoặc chuỗi khởi chạy Store).</param>
-/// <param name="Publisher">Nhà phát hành lấy từ file nhị phân, null nếu không có.</param>
-/// <param name="Location">Mô tả vị trí cho người dùng.</param>
-/// <param name="Scope">Phạm vi khởi động.</param>
-/// <param name="IsEnabled">True nếu còn được khởi động.</param>
-/// <param name="ApprovedHive">Nhánh Registry giữ trạng thái bật/tắt của chính Windows.</param>
-/// <param name="ApprovedSubKey">Khóa con StartupApproved tương ứng.</param>
-/// <param name="ApprovedValueName">Tên giá trị bên trong khóa đó.</param>
+/// <summary>Un élément qui démarre avec Windows.</summary>
+/// <param name="Name">Nom affiché.</param>
+/// <param name="Command">Ligne de commande (ou chaîne de lancement Store).</param>
+/// <param name="Publisher">Éditeur lu dans le fichier binaire, null s'il n'y en a pas.</param>
+/// <param name="Location">Emplacement décrit pour l'utilisateur.</param>
+/// <param name="Scope">Portée du démarrage.</param>
+/// <param name="IsEnabled">True s'il démarre encore.</param>
+/// <param name="ApprovedHive">Ruche du registre qui garde l'état activé/désactivé propre à Windows.</param>
+/// <param name="ApprovedSubKey">Sous-clé StartupApproved correspondante.</param>
+/// <param name="ApprovedValueName">Nom de la valeur dans cette clé.</param>
 public sealed record StartupEntry(
     string Name,
     string Command,
@@ -30,26 +30,26 @@ public sealed record StartupEntry(
     string ApprovedSubKey,
     string ApprovedValueName)
 {
-    /// <summary>Nhánh Registry nơi mục này được đọc.</summary>
+    /// <summary>Ruche du registre où cet élément a été lu.</summary>
     public RegistryHive SourceHive { get; init; }
 
-    /// <summary>Chế độ xem Registry (32 hoặc 64 bit) dùng khi đọc mục.</summary>
+    /// <summary>Vue du registre (32 ou 64 bits) utilisée pour lire l'élément.</summary>
     public RegistryView SourceView { get; init; }
 
-    /// <summary>Đường dẫn khóa Registry đang chứa mục Run.</summary>
+    /// <summary>Chemin de la clé du registre qui contient l'entrée Run.</summary>
     public string SourceKey { get; init; } = "";
 
-    /// <summary>Đường dẫn tác vụ theo lịch khởi động cùng máy hoặc phiên đăng nhập. Tắt bằng cách vô hiệu hóa tác vụ.</summary>
+    /// <summary>Chemin de la tâche planifiée lancée au démarrage du PC ou à l'ouverture de session. Se désactive en désactivant la tâche.</summary>
     public string? TaskPath { get; init; }
 
-    /// <summary>Khóa Registry mô tả tác vụ khởi động của app Store. Tắt bằng cách ghi State.</summary>
+    /// <summary>Clé du registre qui décrit la tâche de démarrage d'une application du Store. Se désactive en écrivant State.</summary>
     public string? StoreTaskKey { get; init; }
 
-    /// <summary>Đường dẫn file để lấy biểu tượng thật thay vì biểu tượng mặc định. Null nếu không có.</summary>
+    /// <summary>Chemin du fichier qui donne la vraie icône au lieu de l'icône par défaut. Null s'il n'y en a pas.</summary>
     public string? IconPath { get; init; }
 }
 
-/// <summary>Đọc và cho phép tắt các mục khởi động cùng Windows.</summary>
+/// <summary>Lit les éléments qui démarrent avec Windows et permet de les désactiver.</summary>
 public static partial class StartupService
 {
     private const string RunKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
@@ -64,8 +64,8 @@ public static partial class StartupService
     private const int StoreEnabled = 2;
     private const int StoreEnabledByPolicy = 4;
 
-    /// <summary>Liệt kê mọi mục khởi động từ Registry, thư mục Startup, tác vụ theo lịch và app Store.</summary>
-    /// <returns>Danh sách mục, sắp xếp theo tên.</returns>
+    /// <summary>Liste tous les éléments de démarrage : registre, dossier Démarrage, tâches planifiées et applications du Store.</summary>
+    /// <returns>Les éléments, triés par nom.</returns>
     public static IReadOnlyList<StartupEntry> GetEntries()
     {
         var entries = new List<StartupEntry>();
@@ -92,18 +92,18 @@ public static partial class StartupService
         return entries.OrderBy(e => e.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
     }
 
-    /// <summary>Khóa ổn định của một mục, để giữ đúng mục khi danh sách đã được làm mới.</summary>
-    /// <param name="entry">Mục cần khóa.</param>
-    /// <returns>Khóa định danh mục.</returns>
+    /// <summary>Clé stable d'un élément, pour retrouver le même élément après une actualisation de la liste.</summary>
+    /// <param name="entry">Élément dont on veut la clé.</param>
+    /// <returns>Clé qui identifie l'élément.</returns>
     public static string KeyOf(StartupEntry entry)
         => entry.TaskPath
         ?? entry.StoreTaskKey
         ?? $"{entry.ApprovedHive}|{entry.ApprovedSubKey}|{entry.ApprovedValueName}";
 
-    /// <summary>Bật hoặc tắt một mục khởi động.</summary>
-    /// <param name="entry">Mục cần đổi.</param>
-    /// <param name="enabled">True để bật trở lại, false để tắt.</param>
-    /// <returns>Kết quả thao tác.</returns>
+    /// <summary>Active ou désactive un élément de démarrage.</summary>
+    /// <param name="entry">Élément à modifier.</param>
+    /// <param name="enabled">True pour le réactiver, false pour le désactiver.</param>
+    /// <returns>Résultat de l'opération.</returns>
     public static StartupChangeResult SetEnabled(StartupEntry entry, bool enabled)
     {
         // The guard runs before any change is made.
@@ -174,8 +174,8 @@ public static partial class StartupService
     {
         foreach (var task in ScheduledTasks.EnumerateStartup())
         {
-            // Tác vụ xuất bản sinh kèm chuỗi ngẫu nhiên (GUID hoặc mã băm) sau tên;
-            // bỏ riêng phần này khỏi tên hiển thị.
+            // Les tâches publiées portent une suite aléatoire (GUID ou empreinte) après leur nom ;
+            // seule cette partie est retirée du nom affiché.
             var name = Regex.Replace(task.Name, @"(\{[0-9A-Fa-f\-]{36}\}|_[0-9A-Fa-f]{16,})$", "").Trim();
             // If stripping the suffix leaves nothing, the raw task name is shown so the entry is
             // never nameless.
@@ -208,7 +208,7 @@ public static partial class StartupService
             if (root is null)
                 return;
 
-            var packages = StorePackageNames();
+            var packages = StorePackageInfo();
             foreach (var family in root.GetSubKeyNames())
             {
                 using var familyKey = root.OpenSubKey(family);
@@ -249,9 +249,9 @@ public static partial class StartupService
     }
 
     /// <summary>
-    /// Ánh xạ họ gói với tên hiển thị, đơn vị phát hành và file logo.
+    /// Associe chaque famille de paquets à son nom affiché, son éditeur et son fichier de logo.
     /// </summary>
-    private static Dictionary<string, (string Name, string? Publisher, string? Logo)> StorePackageNames()
+    private static Dictionary<string, (string Name, string? Publisher, string? Logo)> StorePackageInfo()
     {
         var names = new Dictionary<string, (string Name, string? Publisher, string? Logo)>(
             StringComparer.OrdinalIgnoreCase);
@@ -274,7 +274,7 @@ public static partial class StartupService
                 }
                 catch (Exception ex) when (ex is System.Runtime.InteropServices.COMException or ArgumentException)
                 {
-                    // Bỏ qua riêng gói lỗi, không kéo theo cả danh sách.
+                    // Seul le paquet en erreur est ignoré, sans entraîner toute la liste.
                 }
             }
         }
@@ -287,7 +287,7 @@ public static partial class StartupService
         return names;
     }
 
-    // Lấy file biểu tượng mà gói đang khai báo, trước khi thử đoán tên file.
+    // Prend le fichier d'icône que le paquet déclare, avant d'essayer de deviner son nom.
     private static string? Logo(Package package)
     {
         try
@@ -298,7 +298,7 @@ public static partial class StartupService
             if (File.Exists(stated))
                 return stated;
 
-            // File thật có thể mang thêm hậu tố trước phần mở rộng; lấy file đầu tiên khớp.
+            // Le vrai fichier peut porter un suffixe avant l'extension ; le premier qui correspond est pris.
             var directory = Path.GetDirectoryName(stated);
             // A package may declare `logo.png` while the file on disk is `logo.scale-100.png`. The
             // pattern `logo.*.png` matches it, and the first match is used.
@@ -422,8 +422,8 @@ public static partial class StartupService
         }
     }
 
-    // Một giá trị StartupApproved dài đúng 12 byte; byte đầu là 0x02 (bật) hoặc 0x03
-    // (tắt). Hỏng hoặc thiếu → coi như còn bật, đúng cách Windows xử lý.
+    // Une valeur StartupApproved fait exactement 12 octets ; le premier vaut 0x02 (activé) ou 0x03
+    // (désactivé). Abîmée ou absente → considérée comme activée, comme le fait Windows.
     private static bool IsApproved(RegistryHive hive, string subKey, string valueName)
     {
         try

@@ -277,7 +277,7 @@ internal static partial class TrayMenuPainter
         }
 
         // A transparent background lets text drawn over the rounded highlight keep it behind.
-        SetBkMode(dc, 1);                                 // bkTransparent
+        SetBkMode(dc, 1);                                 // TRANSPARENT
 
         if (entry.Glyph is { } glyph)                     // icon column
         {

@@ -304,13 +304,13 @@ public static class ToolsService
                 // Root names look like "C:\"; the first two characters give "C:", the form chkdsk,
                 // fsutil and defrag accept.
                 var letter = d.Name[..2];
-                var m = media.TryGetValue(letter[0], out var v) ? v : "";
+                var mediaType = media.TryGetValue(letter[0], out var v) ? v : "";
                 // Example label: "C: Système · SSD · 476 Go", or just "C: · 476 Go" when the
                 // volume has no name and media type is unknown.
                 var label = string.IsNullOrWhiteSpace(d.VolumeLabel) ? letter : $"{letter} {d.VolumeLabel}";
                 return new DriveChoice(letter,
-                    $"{label}{(m.Length > 0 ? " · " + m : "")} · {Format.Bytes(d.TotalSize, 0)}",
-                    m);
+                    $"{label}{(mediaType.Length > 0 ? " · " + mediaType : "")} · {Format.Bytes(d.TotalSize, 0)}",
+                    mediaType);
             })
             .ToList();
     }
@@ -390,7 +390,7 @@ public static class ToolsService
         // The timestamp in the description distinguishes several manual points created the same
         // day.
         var result = RestorePointService.Create(
-            Loc.F($"Zenvorix — point manuel du {DateTime.Now:dd/MM/yyyy HH:mm}"), 12);
+            Loc.F($"Zenvorix — point manuel du {DateTime.Now:dd/MM/yyyy HH:mm}"), RestorePointService.ModifySettings);
 
         return result switch
         {

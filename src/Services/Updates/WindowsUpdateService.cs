@@ -40,24 +40,24 @@ public static class WindowsUpdateService
 
         // Updates is a COM collection, so it is cast to IEnumerable for enumeration through
         // dynamic.
-        foreach (dynamic u in (System.Collections.IEnumerable)search.Updates)
+        foreach (dynamic update in (System.Collections.IEnumerable)search.Updates)
         {
             try
             {
                 // Types other than software and driver are neither listed nor counted.
-                int type = (int)u.Type;
+                int type = (int)update.Type;
                 if (type == UpdateTypeDriver)
                 {
                     // ComUpdate keeps the live COM object so a later install can use it without
                     // searching again.
                     drivers.Add(new DriverUpdate
                     {
-                        Title = (string)u.Title,
-                        Manufacturer = u.DriverManufacturer as string,
-                        DeviceClass = u.DriverClass as string,
-                        DriverDate = u.DriverVerDate is DateTime d ? d : null,
-                        SizeBytes = Convert.ToInt64(u.MaxDownloadSize),
-                        ComUpdate = u,
+                        Title = (string)update.Title,
+                        Manufacturer = update.DriverManufacturer as string,
+                        DeviceClass = update.DriverClass as string,
+                        DriverDate = update.DriverVerDate is DateTime d ? d : null,
+                        SizeBytes = Convert.ToInt64(update.MaxDownloadSize),
+                        ComUpdate = update,
                     });
                 }
                 else if (type == UpdateTypeSoftware)
@@ -102,8 +102,8 @@ public static class WindowsUpdateService
                     progress?.Report((driver, "Téléchargement…"));
                     var downloader = session.CreateUpdateDownloader();
                     downloader.Updates = collection;
-                    int downloaded = (int)downloader.Download().ResultCode;
-                    if (downloaded is not (Succeeded or SucceededWithErrors))
+                    int downloadResult = (int)downloader.Download().ResultCode;
+                    if (downloadResult is not (Succeeded or SucceededWithErrors))
                     {
                         results.Add(new DriverInstallResult(driver, false, "Le téléchargement a échoué. Réessayez plus tard."));
                         continue;
