@@ -28,8 +28,8 @@ public static class LeftoverAudit
                 var leftovers = LeftoverScanner.Scan(program, programs, CancellationToken.None, index: index);
                 total += leftovers.Count;
                 sb.AppendLine($"{program.Name} | {program.Publisher ?? "-"} | dossier={LeftoverScanner.GuessInstallDir(program) ?? "-"} | restes={leftovers.Count}");
-                foreach (var l in leftovers)
-                    sb.AppendLine($"  {l.Confidence,-8} {l.Kind,-14} {l.DisplayPath}   ({l.Reason})");
+                foreach (var leftover in leftovers)
+                    sb.AppendLine($"  {leftover.Confidence,-8} {leftover.Kind,-14} {leftover.DisplayPath}   ({leftover.Reason})");
             }
             catch (Exception ex)
             {

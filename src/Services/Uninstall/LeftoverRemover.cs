@@ -130,16 +130,16 @@ public static class LeftoverRemover
     private static string? ForgetSecurityEntry(Leftover item, string backup, int index)
     {
         var entry  = item.SecurityEntry!;
-        var export = ExportRegistry(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64,
+        var exportError = ExportRegistry(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64,
                                     entry.RegistryKeyPath,
                                     Path.Combine(backup, $"{index:000}-centre-de-securite.reg"));
-        if (export is not null)
+        if (exportError is not null)
         {
             // Un échec de sauvegarde bloque la suppression, sauf si l’entrée est
             // déjà absente du registre (nettoyage déjà fait).
             using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(entry.RegistryKeyPath);
             if (key is not null)
-                return export;
+                return exportError;
         }
         return Services.Security.SecurityService.ForgetSecurityCenterEntry(entry);
     }
@@ -147,18 +147,18 @@ public static class LeftoverRemover
     private static string? RemoveService(Leftover item, string backup, int index)
     {
         var name = item.ServiceName!;
-        var export = ExportRegistry(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64,
+        var exportError = ExportRegistry(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64,
                                     @"SYSTEM\CurrentControlSet\Services\" + name,
                                     Path.Combine(backup, $"{index:000}-service.reg"));
-        if (export is not null)
-            return export;
+        if (exportError is not null)
+            return exportError;
 
         // The exit code of stop is ignored. The loop below waits at most 20 × 500 ms = 10 s for
         // the service to leave RUNNING.
         Run("sc.exe", "stop", name);
         for (var i = 0; i < 20; i++)
         {
-            if (!Run("sc.exe", "query", name).Item2.Contains("RUNNING", StringComparison.Ordinal))
+            if (!Run("sc.exe", "query", name).Output.Contains("RUNNING", StringComparison.Ordinal))
                 break;
             Thread.Sleep(500);
         }
@@ -171,7 +171,7 @@ public static class LeftoverRemover
         // Service protégé : sc delete échoue (Accès refusé). Si l’arrêt a réussi,
         // on retire sa clé de registre : le service disparaît au redémarrage.
         if (code == 5 && !name.Contains('\\') &&
-            Run("sc.exe", "query", name).Item2.Contains("STOPPED", StringComparison.Ordinal))
+            Run("sc.exe", "query", name).Output.Contains("STOPPED", StringComparison.Ordinal))
         {
             using var services = Microsoft.Win32.Registry.LocalMachine
                 .OpenSubKey(@"SYSTEM\CurrentControlSet\Services", writable: true);

@@ -556,9 +556,9 @@ public static partial class LeftoverScanner
 
         var candidates = new List<string?>();
 
-        var startPath = program.IconPath;
-        if (startPath is not null)
-            candidates.Add(Path.GetDirectoryName(startPath));
+        var iconPath = program.IconPath;
+        if (iconPath is not null)
+            candidates.Add(Path.GetDirectoryName(iconPath));
 
         var uninstaller = program.UninstallString is { } uninstall
             ? CommandLine.Split(uninstall).exe
@@ -792,11 +792,11 @@ public static partial class LeftoverScanner
                 var subKeys = SafeSubKeys(hive, view, publisherPath).ToList();
                 var ours = subKeys.Where(ctx.Matches).ToList();
 
-                foreach (var folder in ours)
+                foreach (var productKey in ours)
                 {
-                    AddKey(ctx, hive, view, $@"{publisherPath}\{folder}", Confidence.Probable,
+                    AddKey(ctx, hive, view, $@"{publisherPath}\{productKey}", Confidence.Probable,
                         "Réglages du programme chez l'éditeur",
-                        matchedName: folder);
+                        matchedName: productKey);
                 }
 
                 // Unlike folders, an empty publisher key is not proposed. At least one subkey must
@@ -891,7 +891,7 @@ public static partial class LeftoverScanner
             if (confidence is null)
                 continue;
 
-            var confidence_ = confidence.Value;
+            var entryConfidence = confidence.Value;
 
             // With no targets the Aggregate above returns its seed, Safe, so this check is what
             // keeps empty entries out.
@@ -900,21 +900,21 @@ public static partial class LeftoverScanner
 
             // An entry the index did not mark as certain is capped at Probable, even when all its
             // targets sit under Safe anchors.
-            if (!entry.Certain && confidence_ == Confidence.Safe)
-                confidence_ = Confidence.Probable;
+            if (!entry.Certain && entryConfidence == Confidence.Safe)
+                entryConfidence = Confidence.Probable;
 
             var registered = entry.Kind == LeftoverKind.RegistryKey
-                ? AddKey(ctx, entry.Hive, entry.View, entry.KeyPath, confidence_, entry.Reason)
-                : AddValue(ctx, entry.Hive, entry.View, entry.KeyPath, entry.ValueName!, confidence_, entry.Reason);
+                ? AddKey(ctx, entry.Hive, entry.View, entry.KeyPath, entryConfidence, entry.Reason)
+                : AddValue(ctx, entry.Hive, entry.View, entry.KeyPath, entry.ValueName!, entryConfidence, entry.Reason);
 
             // A token is recorded only when AddKey or AddValue actually kept the entry, so
             // dependents never inherit from an entry that was refused.
             if (registered && entry.Token is not null)
-                sharedTokens[entry.Token] = confidence_;
+                sharedTokens[entry.Token] = entryConfidence;
         }
 
         // Les clés déjà retenues, pour rattacher les dépendances qui vivent dessous.
-        var communityKeys = ctx.Results
+        var keptKeys = ctx.Results
             .Where(r => r.Kind == LeftoverKind.RegistryKey)
             .Select(r => (Token: ReferenceIndex.KeyToken(r.KeyPath), r.Confidence))
             .ToList();
@@ -932,12 +932,12 @@ public static partial class LeftoverScanner
             {
                 // Une dépendance située sous une clé déjà retenue en hérite la confiance.
                 var position = dependent.Token.StartsWith("key:", StringComparison.Ordinal)
-                    ? communityKeys.FindIndex(
+                    ? keptKeys.FindIndex(
                         k => dependent.Token == k.Token || dependent.Token.StartsWith(k.Token + @"\", StringComparison.Ordinal))
                     : -1;
                 if (position < 0)
                     continue;
-                confidence = communityKeys[position].Confidence;
+                confidence = keptKeys[position].Confidence;
             }
 
             if (dependent.Kind == LeftoverKind.RegistryKey)
@@ -952,7 +952,7 @@ public static partial class LeftoverScanner
         }
 
         // Les raccourcis dont la cible est sous une ancre.
-        var startMenuDirs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var startMenuShortcuts = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var shortcut in index.Shortcuts)
         {
@@ -965,23 +965,23 @@ public static partial class LeftoverScanner
 
             AddFile(ctx, path, confidence, shortcut.Reason);
             if (shortcut.InStartMenu)
-                startMenuDirs.Add(path);
+                startMenuShortcuts.Add(path);
         }
 
         // Un dossier interne du menu Démarrer dont tous ses fichiers sont des
         // raccourcis de ce programme.
-        var startMenuCommon = new[]
+        var startMenuRoots = new[]
         {
             Environment.GetFolderPath(Environment.SpecialFolder.Programs),
             Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms)
         };
 
-        foreach (var dir in startMenuDirs.Select(Path.GetDirectoryName)
+        foreach (var dir in startMenuShortcuts.Select(Path.GetDirectoryName)
             .OfType<string>().Distinct(StringComparer.OrdinalIgnoreCase))
         {
             // The Start menu roots themselves and any folder that has subfolders are never
             // proposed here.
-            if (startMenuCommon.Contains(dir, StringComparer.OrdinalIgnoreCase) ||
+            if (startMenuRoots.Contains(dir, StringComparer.OrdinalIgnoreCase) ||
                 SafeDirectories(dir).Any())
             {
                 continue;
@@ -992,7 +992,7 @@ public static partial class LeftoverScanner
 
             // The folder is proposed only when every remaining file, ignoring desktop.ini, is a
             // shortcut kept above for this program. An empty folder never qualifies.
-            if (files.Count > 0 && files.All(startMenuDirs.Contains))
+            if (files.Count > 0 && files.All(startMenuShortcuts.Contains))
             {
                 AddFolder(ctx, dir, Confidence.Probable,
                     "Dossier du menu Démarrer qui ne contient que ce programme");

@@ -193,15 +193,15 @@ public static partial class MsiRegistration
             // product's value is removed, and the key itself goes only when it is left empty.
             foreach (var path in fp.ComponentKeys.Concat(fp.UpgradeKeys))
             {
-                using var full = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                using var key = full.OpenSubKey(path, writable: true);
+                using var localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                using var key = localMachine.OpenSubKey(path, writable: true);
                 if (key is null) continue;
                 key.DeleteValue(fp.Packed, throwOnMissingValue: false);
                 if (key.ValueCount == 0 && key.SubKeyCount == 0)
                 {
                     // The open handle is released before the key itself is deleted.
                     key.Dispose();
-                    full.DeleteSubKey(path, throwOnMissingSubKey: false);
+                    localMachine.DeleteSubKey(path, throwOnMissingSubKey: false);
                 }
             }
             AppLog.Info($"Inscription Windows Installer retirée : {productCode} ({fp.Keys.Count} clés, {fp.ComponentKeys.Count} composants). Sauvegarde : {backupFile}");

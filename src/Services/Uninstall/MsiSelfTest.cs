@@ -46,7 +46,7 @@ public static class MsiSelfTest
         string product = @"SOFTWARE\Classes\Installer\Products\" + packed;
         string features = @"SOFTWARE\Classes\Installer\Features\" + packed;
         string userData = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Products\" + packed + @"\InstallProperties";
-        string uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{5E471E11-0000-4000-8000-5E471E110001}";
+        string uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + guid;
         // The component and upgrade key names are made up; only the packed value name has to
         // match.
         string component = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Components\5E471E110000000000000000000000AA";
@@ -77,13 +77,13 @@ public static class MsiSelfTest
                         && hklm.OpenSubKey(component) is null && hklm.OpenSubKey(upgrade) is null;
             report.AppendLine($"Suppression : {error ?? "ok"} · tout retiré : {gone}");
 
-            using var imp = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
+            using var import = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
                 "reg.exe", $"import \"{backup}\" /reg:64") { CreateNoWindow = true, UseShellExecute = false })!;
-            imp.WaitForExit(30000);
+            import.WaitForExit(30000);
             bool restored = new[] { product, features, userData, uninstall }.All(p => hklm.OpenSubKey(p) is not null)
                 && hklm.OpenSubKey(component)?.GetValue(packed) as string == @"C:\Program Files\ZenvorixTest\test.exe"
                 && hklm.OpenSubKey(product)?.GetValue("ProductName") as string == "Zenvorix test « Ä »";
-            report.AppendLine($"Restauration depuis la sauvegarde : code {imp.ExitCode} · tout restauré à l'identique : {restored}");
+            report.AppendLine($"Restauration depuis la sauvegarde : code {import.ExitCode} · tout restauré à l'identique : {restored}");
             // The backup is deleted only when no exception is thrown; the finally block does not
             // touch it.
             File.Delete(backup);

@@ -290,16 +290,16 @@ public static class PathSafety
         // A shell verb or shell extension under a known handler root.
         foreach (var root in ReferenceIndex.HandlerRoots)
         {
-            var folders = root.Split('\\');
+            var rootParts = root.Split('\\');
             // The root must be followed by at least the shell or shellex key and one child. For
             // example, root "*" needs 2 + 1 + 2 = 5 parts.
-            if (parts.Length < 2 + folders.Length + 2)
+            if (parts.Length < 2 + rootParts.Length + 2)
                 continue;
 
-            if (!parts.AsSpan(2, folders.Length).SequenceEqual(folders, StringComparer.OrdinalIgnoreCase))
+            if (!parts.AsSpan(2, rootParts.Length).SequenceEqual(rootParts, StringComparer.OrdinalIgnoreCase))
                 continue;
 
-            var under = parts[(2 + folders.Length)..];
+            var under = parts[(2 + rootParts.Length)..];
             // A verb is deletable only as a whole verb key, never a subkey, and never a built-in
             // verb. A shellex entry must be exactly kind\handler with a known kind.
             if (under[0].Equals("shell", StringComparison.OrdinalIgnoreCase))

@@ -109,7 +109,7 @@ public static partial class ProgramInventory
 
         // EstimatedSize is in kilobytes. For example, 2048 becomes 2,097,152 bytes. It is widened
         // to long before multiplying so large values do not overflow.
-        long? size = key.GetValue("EstimatedSize") is int kb && kb > 0 ? (long?)kb * 1024L : null;
+        long? size = key.GetValue("EstimatedSize") is int kb && kb > 0 ? kb * 1024L : null;
 
         DateTime? installDate = null;
         if (key.GetValue("InstallDate") is string rawDate

@@ -124,7 +124,7 @@ public sealed class ReferenceIndex
         ct.ThrowIfCancellationRequested();
         index.ScanComponents(ct);
         ct.ThrowIfCancellationRequested();
-        index.ScanExplorerTraces();
+        index.ScanWindowsTraces();
         index.ScanStartup();
         index.ScanSystemRegistrations();
         ct.ThrowIfCancellationRequested();
@@ -178,7 +178,7 @@ public sealed class ReferenceIndex
                     var commands = ShellCommands(key);
                     if (commands.Count > 0)
                         Entries.Add(new Entry(LeftoverKind.RegistryKey, hive, view,
-                            $@"SOFTWARE\Classes\{name}", null, commands,
+                            $@"{Classes}\{name}", null, commands,
                             "Type de fichier ou protocole ouvert par le programme",
                             ProgIdToken(name), Certain: true));
                 }
@@ -193,7 +193,7 @@ public sealed class ReferenceIndex
                         var commands = ShellCommands(key);
                         if (commands.Count > 0)
                             Entries.Add(new Entry(LeftoverKind.RegistryKey, hive, view,
-                                $@"SOFTWARE\Classes\Applications\{name}", null, commands,
+                                $@"{Classes}\Applications\{name}", null, commands,
                                 "Programme inscrit dans « Ouvrir avec »"));
                     }
 
@@ -305,24 +305,24 @@ public sealed class ReferenceIndex
     /// names, compatibility flags, usage counters, Installer folders,
     /// shared-DLL counters and firewall rules.
     /// </summary>
-    void ScanExplorerTraces()
+    void ScanWindowsTraces()
     {
         // Both use the 64-bit view. These keys are read once, and the hive alone decides which
         // copy is seen.
-        var hku = (RegistryHive.CurrentUser, RegistryView.Registry64);
+        var hkcu = (RegistryHive.CurrentUser, RegistryView.Registry64);
         var hklm = (RegistryHive.LocalMachine, RegistryView.Registry64);
 
         // The user's own keys remember the programs they ran.
-        AddValueNames(hku, @"SOFTWARE\Classes\Local Settings\Software\Microsoft\Windows\Shell\MuiCache",
+        AddValueNames(hkcu, @"SOFTWARE\Classes\Local Settings\Software\Microsoft\Windows\Shell\MuiCache",
             "Nom du programme mémorisé par Windows");
-        AddValueNames(hku, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Compatibility Assistant\Store",
+        AddValueNames(hkcu, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Compatibility Assistant\Store",
             "Trace de l'assistant de compatibilité");
-        AddValueNames(hku, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers",
+        AddValueNames(hkcu, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers",
             "Réglage de compatibilité du programme");
         AddValueNames(hklm, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers",
             "Réglage de compatibilité du programme");
         foreach (var counter in new[] { "AppSwitched", "AppLaunch", "ShowJumpView", "AppBadgeUpdated" })
-            AddValueNames(hku, $@"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\FeatureUsage\{counter}",
+            AddValueNames(hkcu, $@"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\FeatureUsage\{counter}",
                 "Mémoire de l'Explorateur sur ce programme");
         // Installer\Folders value names are folder paths, so a folder inside the program directory
         // counts as a target.
@@ -467,9 +467,9 @@ public sealed class ReferenceIndex
                     // The Services key sits under SYSTEM and not under SOFTWARE, so the 64-bit
                     // view already sees every event source.
                     const string logs = @"SYSTEM\CurrentControlSet\Services\EventLog";
-                    using var services = Open(hive, view, logs);
-                    foreach (var service in SubKeys(services))
-                    using (var sources = OpenSub(services, service))
+                    using var eventLog = Open(hive, view, logs);
+                    foreach (var logName in SubKeys(eventLog))
+                    using (var sources = OpenSub(eventLog, logName))
                         foreach (var source in SubKeys(sources))
                             using (var key = OpenSub(sources, source))
                             {
@@ -480,7 +480,7 @@ public sealed class ReferenceIndex
 
                                 if (target is not null && !target.StartsWith(WindowsDir, StringComparison.OrdinalIgnoreCase))
                                     Entries.Add(new Entry(LeftoverKind.RegistryKey, hive, view,
-                                        $@"{logs}\{service}\{source}", null, [target],
+                                        $@"{logs}\{logName}\{source}", null, [target],
                                         "Source du journal d'événements du programme", Certain: true));
                             }
                 }
@@ -605,7 +605,7 @@ public sealed class ReferenceIndex
 
         // Plain paths may hold environment variables; command lines are split
         // first so that their arguments are left out.
-        var text = commandLine ? CommandLine.Split(raw).Item1 : Environment.ExpandEnvironmentVariables(raw.Trim());
+        var text = commandLine ? CommandLine.Split(raw).exe : Environment.ExpandEnvironmentVariables(raw.Trim());
         if (text is null) return null;
         text = text.Trim().Trim('"').Trim();
         // The "\??\" prefix is removed after the quotes are trimmed, so "\??\C:\x.exe" gives

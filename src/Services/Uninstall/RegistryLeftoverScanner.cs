@@ -52,13 +52,13 @@ public static class RegistryLeftoverScanner
         // droit, état de démarrage…) reste pendu une fois l'entrée retirée.
         foreach (var dependent in index.Dependents)
         {
-            var key = deadKeys.FindIndex(k => dependent.Token == k.Token
+            var keyIndex = deadKeys.FindIndex(k => dependent.Token == k.Token
                                               || dependent.Token.StartsWith(k.Token + @"\", StringComparison.Ordinal));
             Confidence confidence;
             if (deadTokens.TryGetValue(dependent.Token, out var shared))
                 confidence = shared;
-            else if (key >= 0)
-                confidence = deadKeys[key].Confidence;
+            else if (keyIndex >= 0)
+                confidence = deadKeys[keyIndex].Confidence;
             else
                 continue;
 

@@ -143,8 +143,8 @@ public static class RestorePointService
             using var sr = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\SPP\Clients");
             // If the clients value is absent or is not a multi-string, protection counts as off. A
             // read exception counts as on instead.
-            if (sr?.GetValue("{09F7EDC5-294E-4180-AF6A-FB0E6A0E9513}") is not string[] clientId) return false;
-            return clientId.Any(v => v.Contains($"({drive}%3A)", StringComparison.OrdinalIgnoreCase));
+            if (sr?.GetValue("{09F7EDC5-294E-4180-AF6A-FB0E6A0E9513}") is not string[] clients) return false;
+            return clients.Any(v => v.Contains($"({drive}%3A)", StringComparison.OrdinalIgnoreCase));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
         {

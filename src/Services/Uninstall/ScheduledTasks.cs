@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 
 /// <summary>
-/// Tâches planifiées (Gestionnaire de tâches → Bibliothèque) via l’objet COM <c>Schedule.Service</c>
+/// Tâches planifiées (Planificateur de tâches → Bibliothèque) via l’objet COM <c>Schedule.Service</c>
 /// en <b>liaison tardive</b> (<c>Type.GetTypeFromProgID</c> + <c>System.Activator.CreateInstance</c>
 /// + <c>dynamic</c>). Tâches locales uniquement (<c>\Microsoft</c> écarté).
 /// </summary>
@@ -116,7 +116,7 @@ public static class ScheduledTasks
                         continue;
 
                     string? executable = null;
-                    var arguments = "";
+                    var command = "";
                     foreach (dynamic action in task.Definition.Actions)
                     {
                         if ((int)action.Type != TASK_ACTION_EXEC)
@@ -130,7 +130,7 @@ public static class ScheduledTasks
                         // The command line re-quotes the expanded executable and appends any
                         // arguments. Trim drops the trailing space when there are none, which
                         // gives "\"C:\x.exe\"".
-                        arguments = $"\"{executable}\" {action.Arguments as string}".Trim();
+                        command = $"\"{executable}\" {action.Arguments as string}".Trim();
                         // Only the first Exec action with a path is kept, so a task with several
                         // Exec actions reports just its first program.
                         break;
@@ -145,10 +145,10 @@ public static class ScheduledTasks
                     // can be looked up again.
                     var displayName = name.EndsWith(".job", StringComparison.OrdinalIgnoreCase)
                         ? name[..^4]
-                        : (string)task.Name;
+                        : name;
                     // AtBoot is true only for boot-only tasks. A task with both a boot trigger and
                     // a logon trigger is reported as a logon task.
-                    result.Add(new StartupTask(path, displayName, arguments, executable, (bool)task.Enabled, atBoot && !onLogon));
+                    result.Add(new StartupTask(path, displayName, command, executable, (bool)task.Enabled, atBoot && !onLogon));
                 }
                 catch (Exception ex) when (ex is System.Runtime.InteropServices.COMException or System.UnauthorizedAccessException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException) { }
             }

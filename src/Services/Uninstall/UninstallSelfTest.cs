@@ -140,8 +140,8 @@ public static class UninstallSelfTest
                     LeftoverScanner.Scan(program, programs, CancellationToken.None, anchors, null);
 
                 log.AppendLine($"Restes trouvés : {leftovers.Count}");
-                foreach (Leftover f in leftovers)
-                    log.AppendLine($"  {f.Confidence,-8} {f.Kind,-14} {f.DisplayPath}   ({f.Reason})");
+                foreach (Leftover leftover in leftovers)
+                    log.AppendLine($"  {leftover.Confidence,-8} {leftover.Kind,-14} {leftover.DisplayPath}   ({leftover.Reason})");
 
                 // Tout élément qui n'appartient pas au test arrête tout avant
                 // la moindre suppression.
@@ -157,7 +157,7 @@ public static class UninstallSelfTest
                 if (strangers.Count > 0)
                 {
                     log.AppendLine("ARRÊT : éléments étrangers au test, rien n'a été supprimé :");
-                    foreach (Leftover f in strangers) log.AppendLine("  " + f.DisplayPath);
+                    foreach (Leftover leftover in strangers) log.AppendLine("  " + leftover.DisplayPath);
                     return;
                 }
 
@@ -180,9 +180,9 @@ public static class UninstallSelfTest
                     ? $"RÉSULTAT : les {traces.Length} traces ont toutes été retirées."
                     : $"RÉSULTAT : {remaining.Count} trace(s) oubliée(s) : {string.Join(", ", remaining)}");
 
-                // The backup folder is assumed to exist; if it is null or missing this throws and
+                // The backup folder is assumed to exist; if it is missing this throws and
                 // the run is logged as ERREUR.
-                log.AppendLine($"Sauvegarde : {Directory.EnumerateFiles(report.BackupFolder!).Count()} fichier(s)");
+                log.AppendLine($"Sauvegarde : {Directory.EnumerateFiles(report.BackupFolder).Count()} fichier(s)");
             }
             catch (Exception ex) { log.AppendLine($"ERREUR : {ex}"); }
             finally
