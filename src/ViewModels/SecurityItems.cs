@@ -15,8 +15,8 @@ public sealed class SecurityCheckItem
 
     public SecurityCheckItem(SecurityCheck check) => this.check = check;
 
-    /// <summary>Whether the fix button is offered at all.</summary>
     public CheckFix Fix => check.Fix;
+    /// <summary>Whether the fix button is offered at all.</summary>
     public bool HasFix => Fix != CheckFix.None;
 
     public string Title => check.Title;

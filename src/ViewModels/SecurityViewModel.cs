@@ -430,11 +430,11 @@ public sealed partial class SecurityViewModel : ObservableObject
                 break;
 
             case CheckFix.EnableFirewall:
-                var fixed_ = await Task.Run(SecurityService.EnableFirewall);
+                var firewallEnabled = await Task.Run(SecurityService.EnableFirewall);
                 ShowMessage(
-                    fixed_ ? "Pare-feu activé" : "Échec",
-                    fixed_ ? "Le pare-feu Windows protège à nouveau tous vos réseaux." : "Impossible d'activer le pare-feu Windows.",
-                    fixed_ ? InfoBarSeverity.Success : InfoBarSeverity.Error);
+                    firewallEnabled ? "Pare-feu activé" : "Échec",
+                    firewallEnabled ? "Le pare-feu Windows protège à nouveau tous vos réseaux." : "Impossible d'activer le pare-feu Windows.",
+                    firewallEnabled ? InfoBarSeverity.Success : InfoBarSeverity.Error);
                 break;
         }
 

@@ -142,13 +142,13 @@ public static class BrowserExtensions
             // The version folder used is the highest version: each number of "1.10.0_0" is
             // compared as a number, so 1.10 beats 1.9. If it has no readable manifest, the
             // extension is skipped.
-            string? version = SafeDirectories(dir)
+            string? versionFolder = SafeDirectories(dir)
                 .OrderByDescending(d => System.Text.RegularExpressions.Regex.Replace(
                     Path.GetFileName(d).Replace('_', ' '), @"\d+", m => m.Value.PadLeft(10, '0')), StringComparer.Ordinal)
                 .FirstOrDefault();
             // A manifest that is not a JSON object, or cannot be read, skips the extension without
             // failing the rest of the profile.
-            if (version is null || ReadJson(Path.Combine(version, "manifest.json")) is not JsonObject manifest)
+            if (versionFolder is null || ReadJson(Path.Combine(versionFolder, "manifest.json")) is not JsonObject manifest)
                 continue;
 
             JsonNode? state = settings?[id];
@@ -176,8 +176,8 @@ public static class BrowserExtensions
             // permissions or from content script matches.
             bool allSites = permissions.Concat(hosts).Any(p => AllSites.Contains(p));
 
-            List<string> reasons1 = [];
-            FindingSeverity risk = Evaluate(permissions, allSites, reasons1);
+            List<string> reasons = [];
+            FindingSeverity risk = Evaluate(permissions, allSites, reasons);
 
             switch (state?["location"].AsInt())
             {
@@ -187,7 +187,7 @@ public static class BrowserExtensions
                 case 8:
                     // Only this one location value gets the developer-mode wording. Every other
                     // location listed above gets the wording for an install made by a program.
-                    reasons1.Insert(0, state["location"].AsInt() is 4
+                    reasons.Insert(0, state["location"].AsInt() is 4
                         ? "Installée manuellement (mode développeur), hors du magasin officiel"
                         : "Installée par un programme, pas depuis le magasin officiel du navigateur");
                     // A Medium rating becomes High and any other rating becomes Medium. This
@@ -196,7 +196,7 @@ public static class BrowserExtensions
                     break;
             }
 
-            string name = Localize(manifest["name"].AsString() ?? id, manifest, version);
+            string name = Localize(manifest["name"].AsString() ?? id, manifest, versionFolder);
 
             extensions.Add(new BrowserExtension(
                 owner,
@@ -204,8 +204,8 @@ public static class BrowserExtensions
                 manifest["version"].AsString() ?? "",
                 enabled,
                 risk,
-                reasons1,
-                version,
+                reasons,
+                versionFolder,
                 exe,
                 $"{scheme}://extensions/?id={id}"));
         }

@@ -25,7 +25,7 @@ public static unsafe partial class NetworkConnections
 
     // Ports attribués à la volée aux connexions sortantes : un port UDP de cette plage n'est pas
     // une écoute mais l'autre bout d'un échange lancé par le programme.
-    private const int DynamicPorts = 49152;
+    private const int FirstDynamicPort = 49152;
 
     /// <summary>
     /// La liste est relue toutes les 3 secondes : la signature d'un fichier n'est vérifiée qu'une
@@ -39,7 +39,7 @@ public static unsafe partial class NetworkConnections
     {
         var byPid = new Dictionary<int, (HashSet<string> Internet, HashSet<string> Local, SortedSet<int> Listening)>();
 
-        (HashSet<string> Internet, HashSet<string> Local, SortedSet<int> Listening) Of(int pid)
+        (HashSet<string> Internet, HashSet<string> Local, SortedSet<int> Listening) SetsFor(int pid)
         {
             if (!byPid.TryGetValue(pid, out var sets))
             {
@@ -56,23 +56,23 @@ public static unsafe partial class NetworkConnections
                 // Une écoute limitée à la machine elle-même n'est pas joignable depuis le réseau.
                 if (!IPAddress.IsLoopback(local.Address))
                 {
-                    Of(pid).Listening.Add(local.Port);
+                    SetsFor(pid).Listening.Add(local.Port);
                 }
             }
             else if (state is not (MIB_TCP_STATE_CLOSED or MIB_TCP_STATE_TIME_WAIT)
                      && !IPAddress.IsLoopback(remote.Address)
                      && !remote.Address.Equals(IPAddress.Any) && !remote.Address.Equals(IPAddress.IPv6Any))
             {
-                var sets = Of(pid);
+                var sets = SetsFor(pid);
                 (NavigationChecker.IsLocalAddress(remote.Address) ? sets.Local : sets.Internet).Add(remote.ToString());
             }
         }
 
         foreach (var (pid, local) in UdpRows())
         {
-            if (!IPAddress.IsLoopback(local.Address) && local.Port is > 0 and < DynamicPorts)
+            if (!IPAddress.IsLoopback(local.Address) && local.Port is > 0 and < FirstDynamicPort)
             {
-                Of(pid).Listening.Add(local.Port);
+                SetsFor(pid).Listening.Add(local.Port);
             }
         }
 

@@ -44,11 +44,11 @@ public static partial class SecurityAudit
         sb.AppendLine($"Suppression : {report.Succeeded} réussie(s), {report.Failed} échec(s)");
 
         // 4) Vérifie que la clé a disparu.
-        var stillThere = hive.OpenSubKey(appPathsKey + "\\" + FakeProductId + ".exe") != null;
+        var appPathsStillThere = hive.OpenSubKey(appPathsKey + "\\" + FakeProductId + ".exe") != null;
         // The check targets the Applications\<exe> root key, not the command subkey that was
         // created. The whole tree must be gone for this to read False.
-        var stillThere2 = hive.OpenSubKey(@"Software\Classes\Applications\" + FakeProductId + ".exe") != null;
-        sb.AppendLine($"App Paths encore présent : {stillThere} · Ouvrir avec encore présent : {stillThere2}");
+        var openWithStillThere = hive.OpenSubKey(@"Software\Classes\Applications\" + FakeProductId + ".exe") != null;
+        sb.AppendLine($"App Paths encore présent : {appPathsStillThere} · Ouvrir avec encore présent : {openWithStillThere}");
 
         // 5) Restaure la sauvegarde : preuve qu'elle contient bien de quoi revenir.
         foreach (var reg in Directory.EnumerateFiles(report.BackupFolder, "*.reg"))

@@ -1,4 +1,3 @@
-using Zenvorix.Services.Security;
 using System.Diagnostics;
 using System.Linq;
 using System.Text;

@@ -413,9 +413,9 @@ public static class SecurityService
         {
         }
 
-        var programFiles = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+        var mpCmdRun = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
             "Windows Defender", "MpCmdRun.exe");
-        return File.Exists(programFiles) ? programFiles : null;
+        return File.Exists(mpCmdRun) ? mpCmdRun : null;
     }
 
     private static int? ReadDword(string keyPath, string name)

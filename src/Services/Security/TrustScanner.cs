@@ -192,10 +192,10 @@ public static partial class TrustScanner
                 return "";
             }
 
-            var version = FileVersionInfo.GetVersionInfo(file);
+            var versionInfo = FileVersionInfo.GetVersionInfo(file);
             // Distinct drops repeats, such as when company and description hold the same text.
             // Each returned string starts with a space so it appends to the finding's sentence.
-            var pieces = new[] { version.CompanyName, version.FileDescription, version.ProductVersion }
+            var pieces = new[] { versionInfo.CompanyName, versionInfo.FileDescription, versionInfo.ProductVersion }
                 .Where(p => !string.IsNullOrWhiteSpace(p))
                 .Select(p => p!.Trim())
                 .Distinct()
