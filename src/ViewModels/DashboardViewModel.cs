@@ -126,8 +126,8 @@ public sealed partial class DashboardViewModel : ObservableObject
         var last = MaintenancePlan.LastValidated;
         // The "step validated" line only shows for two minutes after the last validation.
         // Otherwise it is empty, which also makes HasValidated false.
-        ValidatedText = last is { } v && DateTime.Now - v.Item2 < TimeSpan.FromMinutes(2)
-            ? Loc.F($"Étape validée : {v.Item1.Title}") + (next is null ? "" : Loc.F($" · Suivante : {next.Title}"))
+        ValidatedText = last is { } v && DateTime.Now - v.When < TimeSpan.FromMinutes(2)
+            ? Loc.F($"Étape validée : {v.Step.Title}") + (next is null ? "" : Loc.F($" · Suivante : {next.Title}"))
             : "";
 
         var done = Steps.Count(s => s.State == StepState.Done);
@@ -140,8 +140,8 @@ public sealed partial class DashboardViewModel : ObservableObject
             // The earliest completion sets the due date, because the plan expires as soon as any
             // step does. For example, if the oldest step was done 20 days ago and Validity is 30
             // days, the message shows 10 days.
-            var last2 = Steps.Min(s => MaintenancePlan.DoneAt(s.Step)!.Value);
-            var due = last2 + MaintenancePlan.Validity;
+            var oldestDone = Steps.Min(s => MaintenancePlan.DoneAt(s.Step)!.Value);
+            var due = oldestDone + MaintenancePlan.Validity;
             // Clamped at zero, so an overdue plan reads "today" rather than a negative number of
             // days.
             var inDays = Math.Max(0, (due.Date - DateTime.Today).Days);

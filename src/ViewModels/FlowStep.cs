@@ -19,7 +19,7 @@ public sealed partial class FlowStep(string title) : ObservableObject
     public bool IsNotRunning => !IsRunning;
 
     /// <summary>
-    /// NotStarted and Running share the last glyph; running is told apart through IsRunning.
+    /// Pending and Running share the last glyph; running is told apart through IsRunning.
     /// </summary>
     public string Glyph => Status switch
     {

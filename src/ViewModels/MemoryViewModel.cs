@@ -210,19 +210,19 @@ public sealed partial class MemoryViewModel : ObservableObject
         // not count them twice. If those two exceed in-use, the subtraction would wrap around in
         // unsigned arithmetic, so in-use is shown whole instead. Example: 8 GB in use, 1 GB
         // compressed, 0.5 GB modified gives 6.5 GB for programs.
-        var used = m.InUse > m.Compressed + m.Modified ? m.InUse - m.Compressed - m.Modified : m.InUse;
+        var programs = m.InUse > m.Compressed + m.Modified ? m.InUse - m.Compressed - m.Modified : m.InUse;
 
         // A zero total shows a dash rather than dividing by zero.
         UsedPercentText = m.Total == 0 ? "—" : Format.Percent(100.0 * m.InUse / m.Total);
         UsedText = Loc.F($"{Format.Bytes(m.InUse, 1)} utilisés sur {Format.Bytes(m.Total, 1)}");
-        ProgramsText = Format.Bytes(used, 1);
+        ProgramsText = Format.Bytes(programs, 1);
         CompressedText = Format.Bytes(m.Compressed, 1);
         ModifiedText = Format.Bytes(m.Modified, 1);
         StandbyText = Format.Bytes(m.Standby, 1);
         FreeText = Format.Bytes(m.Free, 1);
         CommitText = Loc.F($"{Format.Bytes(m.CommitUsed, 1)} sur {Format.Bytes(m.CommitLimit, 1)}");
 
-        ProgramsWidth = Star(used);
+        ProgramsWidth = Star(programs);
         CompressedWidth = Star(m.Compressed);
         ModifiedWidth = Star(m.Modified);
         StandbyWidth = Star(m.Standby);

@@ -76,8 +76,8 @@ public sealed partial class ProcessesViewModel : ObservableObject
             return "";
 
         return SortDescending
-            ? "\uE70D" // ChevronDown
-            : "\uE70E"; // ChevronUp
+            ? ArrowDown
+            : ArrowUp;
     }
 
     const string ArrowDown = "\uE70D";
@@ -193,7 +193,7 @@ public sealed partial class ProcessesViewModel : ObservableObject
             {
                 alive.Add(sample.Key);
                 totalCpu += sample.CpuPercent;
-                totalMemory += (long)sample.PrivateWorkingSet;
+                totalMemory += sample.PrivateWorkingSet;
 
                 if (_all.TryGetValue(sample.Key, out var existing))
                 {
@@ -418,9 +418,9 @@ public sealed partial class ProcessesViewModel : ObservableObject
     void UpdateStartupSummary()
     {
         var enabled = StartupItems.Count(i => i.IsEnabled);
-        var undone = StartupItems.Count(i => i.ReEnabled);
+        var reEnabledCount = StartupItems.Count(i => i.ReEnabled);
         StartupSummary = Loc.F($"{StartupItems.Count} programmes · {enabled} activés · {StartupItems.Count - enabled} désactivés")
-                         + (undone > 0 ? Loc.F($" · {undone} réactivé(s) tout seul(s)") : "");
+                         + (reEnabledCount > 0 ? Loc.F($" · {reEnabledCount} réactivé(s) tout seul(s)") : "");
     }
 
     // --- Messages ------------------------------------------------------------

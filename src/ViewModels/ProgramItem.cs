@@ -14,7 +14,7 @@ namespace Zenvorix.ViewModels;
 /// <summary>Un programme de la liste, avec ses colonnes déjà en forme.</summary>
 public sealed partial class ProgramItem : ObservableObject
 {
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     public partial ImageSource? Icon { get; set; }
 
     /// <summary>
@@ -26,7 +26,7 @@ public sealed partial class ProgramItem : ObservableObject
         OnPropertyChanged(nameof(HasNoIcon));
     }
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     public partial bool HasIcon { get; set; }
 
     public bool HasNoIcon => !HasIcon;
@@ -42,7 +42,7 @@ public sealed partial class ProgramItem : ObservableObject
     public string Version => Program.Version ?? "";
     public string DateText => Program.InstallDate is { } d ? d.ToString("dd/MM/yyyy") : "—";
     /// <summary>
-    /// Format.Bytes gets 1, presumably the number of decimals.
+    /// Format.Bytes gets 1, the number of decimals.
     /// </summary>
     public string SizeText => Program.SizeBytes is { } s ? Format.Bytes(s, 1) : "—";
     public bool IsStore => Program.Kind == ProgramKind.Store;

@@ -34,7 +34,7 @@ public sealed partial class ToolsViewModel : ObservableObject
             ToolsService.LastMemoryTestResult()));
 
         // Le disque Windows est sélectionné par défaut.
-        int systemDrive = System.Math.Max(0, drives.ToList().FindIndex(d =>
+        int systemDriveIndex = System.Math.Max(0, drives.ToList().FindIndex(d =>
             d.Letter.Equals(Path.GetPathRoot(System.Environment.SystemDirectory)?[..2],
                 System.StringComparison.OrdinalIgnoreCase)));
         // Only tools with NeedsDrive get the drive list; the others keep no selection. If the
@@ -43,7 +43,7 @@ public sealed partial class ToolsViewModel : ObservableObject
         foreach (var tool in RepairTools.Concat(MaintenanceTools).Where(t => t.NeedsDrive))
         {
             tool.Drives = drives;
-            tool.SelectedDriveIndex = systemDrive;
+            tool.SelectedDriveIndex = systemDriveIndex;
         }
 
         // Find throws if no tool has this id, so the ids used here must stay in the catalogues

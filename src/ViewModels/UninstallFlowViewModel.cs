@@ -262,11 +262,11 @@ public sealed partial class UninstallFlowViewModel : ObservableObject
             return false;
         }
 
-        var (launched, process) = await Task.Run(() => UninstallRunner.Launch(Program));
+        var (launchResult, process) = await Task.Run(() => UninstallRunner.Launch(Program));
 
         // Every failed launch returns false so StartAsync goes back to Ready; only a NotFound
         // result turns forced mode on, because there is no uninstaller left to try.
-        switch (launched)
+        switch (launchResult)
         {
             case LaunchResult.Cancelled:
                 UninstallerStep.Set(StepStatus.Pending, "");
@@ -315,7 +315,7 @@ public sealed partial class UninstallFlowViewModel : ObservableObject
         _continueSignal = new TaskCompletionSource();
 
         // Per condition, the moment it was first seen.
-        DateTime? exitedWhileRegistered = null; // launcher finished but key still there
+        DateTime? exitedWhileRegisteredAt = null; // launcher finished but key still there
         DateTime? unregisteredAt = null;        // key gone but process still running (cleanup)
 
         while (true)
@@ -347,9 +347,9 @@ public sealed partial class UninstallFlowViewModel : ObservableObject
                 // the hint so the user can press Continue.
                 if (exited)
                 {
-                    exitedWhileRegistered ??= DateTime.Now;
+                    exitedWhileRegisteredAt ??= DateTime.Now;
 
-                    if (DateTime.Now - exitedWhileRegistered > TimeSpan.FromSeconds(3))
+                    if (DateTime.Now - exitedWhileRegisteredAt > TimeSpan.FromSeconds(3))
                         ShowWaitingHint = true;
                 }
             }

@@ -426,7 +426,7 @@ public sealed partial class UpdatesViewModel : ObservableObject
 
     /// <summary>
     /// A single shared instance keeps the scan results and running installs alive when the user
-    /// leaves the page and comes back. _cts is never cancelled in the shown code.
+    /// leaves the page and comes back. _cts is never cancelled.
     /// </summary>
     public static UpdatesViewModel Shared { get; } = new();
 }

@@ -53,14 +53,14 @@ public sealed partial class ToolsPage : Page
         // DataContext is the templated ToolItem.
         if (sender is not FrameworkElement element || element.DataContext is not ToolItem tool || element.Tag is not string action) return;
         var secondary = action == "secondary";
-        var confirm = tool.Id switch
+        (string? Title, string? Text) confirm = tool.Id switch
         {
             "network" when secondary => ("Réinitialiser les réglages réseau ?", "Les réglages réseau de Windows seront remis à zéro (Winsock et TCP/IP). Un redémarrage sera nécessaire. Les adresses IP fixes que vous auriez configurées devront être ressaisies."),
             "memtest" => ("Programmer le test de mémoire ?", "Le test aura lieu au prochain redémarrage et prendra 10 à 20 minutes avant que Windows démarre."),
-            _ => ((string?)null, (string?)null),
+            _ => (null, null),
         };
         // Only the network reset and the memory test ask first; a cancel runs nothing.
-        if (confirm.Item1 is not null && !await ConfirmAsync(confirm.Item1, confirm.Item2, "Continuer")) return;
+        if (confirm.Title is not null && !await ConfirmAsync(confirm.Title, confirm.Text, "Continuer")) return;
         await ViewModel.RunAsync(tool, secondary);
     }
 
